@@ -49,13 +49,13 @@ namespace TorreRel.Drawing
             for(int i = 0; i < length; i ++) {
                 for(int j = i; j < b.Bitmap.Width - 2 * i; j ++) {
                     int y = i;
-                    int y2 = b.Bitmap.Height - 2 * i;
+                    int y2 = b.Bitmap.Height - 1 - i;
                     b.SetPixel(j, y, computeColour(b, j, y));
                     b.SetPixel(j, y2, computeColour(b, j, y2));
                 }
                 for(int j = i; j < b.Bitmap.Height - i - i; j ++) {
                     int x = i;
-                    int x2 = b.Bitmap.Width - i - i;
+                    int x2 = b.Bitmap.Width - 1 - i;
                     b.SetPixel(x, j, computeColour(b, x, j));
                     b.SetPixel(x2, j, computeColour(b, x2, j));
                 }
@@ -68,8 +68,8 @@ namespace TorreRel.Drawing
 
         /// <summary>
         /// Folds each 3×3 neighbour into a running average whose weight grows by one per step. The
-        /// weight reaches at most 37, so the byte does not overflow. Neighbours on column 0 or
-        /// Width, or row 0 or Height, only scale alpha down.
+        /// weight reaches at most 37, so the byte does not overflow. Neighbours outside the bitmap
+        /// only scale alpha down.
         /// </summary>
         private static PixelData computeColour(UnsafeBitmap bitmap, int x, int y)
         {
@@ -81,9 +81,9 @@ namespace TorreRel.Drawing
             byte offset = 1;
             for(int i = -1; i < 2; i ++)
                 for(int j = -1; j < 2; j ++) {
-                    if(i + x == 0 || i + x == bitmap.Bitmap.Width)
+                    if(i + x < 0 || i + x >= bitmap.Bitmap.Width)
                         alpha = (byte)(alpha * offset / ++offset);
-                    else if(j + y == 0 || j + y == bitmap.Bitmap.Height)
+                    else if(j + y < 0 || j + y >= bitmap.Bitmap.Height)
                         alpha = (byte)(alpha * offset / ++offset);
                     else {
                         alpha = (byte)((alpha * (offset) + bitmap.GetPixel(x + i, y + j).alpha) / ++offset);

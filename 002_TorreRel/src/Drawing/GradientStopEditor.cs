@@ -39,7 +39,7 @@ namespace TorreRel.Drawing
             if (m == null || m.Length == 0)
                 return new GradientStop(Color.Transparent);
 
-            GradientStop.PositionType type = (m.Groups["OffsetType"].Value == "%" ? GradientStop.PositionType.Percent : GradientStop.PositionType.Pixel);
+            GradientStop.PositionType type = (m.Groups["OffsetType"].Value == "%" ? GradientStop.PositionType.Percentage : GradientStop.PositionType.Absolute);
             // The parse uses the current culture, so where the decimal separator is a comma, a
             // value such as "50.5" is not read as 50.5.
             float offset = float.Parse(m.Groups["Offset"].Value);
@@ -120,7 +120,7 @@ namespace TorreRel.Drawing
                 // parse above.
                 colour += gs.Offset;
 
-                colour += gs.Positioning == GradientStop.PositionType.Percent ? "%" : "px";
+                colour += gs.Positioning == GradientStop.PositionType.Percentage ? "%" : "px";
                 return colour;
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Text;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace TorreRel.Fonts
@@ -24,11 +25,17 @@ namespace TorreRel.Fonts
         /// Each call replaces Fonts with a new collection. Loading stops at the first name with no
         /// resource, so later names are skipped.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LoadFonts(string[] resourceNames)
+        {
+            LoadFonts(Assembly.GetCallingAssembly(), resourceNames);
+        }
+
+        private static void LoadFonts(Assembly assembly, string[] resourceNames)
         {
             Fonts = new PrivateFontCollection();
             foreach(string resourceName in resourceNames) {
-                Stream stream = Assembly.GetCallingAssembly().GetManifestResourceStream(resourceName);
+                Stream stream = assembly.GetManifestResourceStream(resourceName);
                 if(stream == null)
                     return;
 
@@ -49,15 +56,17 @@ namespace TorreRel.Fonts
         /// Loads every manifest resource of the calling assembly whose name ends in ".ttf". The
         /// match is case-sensitive, so ".TTF" is skipped.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LoadFonts()
         {
-            string[] streamNames = Assembly.GetCallingAssembly().GetManifestResourceNames();
+            Assembly assembly = Assembly.GetCallingAssembly();
+            string[] streamNames = assembly.GetManifestResourceNames();
             List<string> names = new List<string>();
             foreach(string str in streamNames) {
                 if(str.EndsWith(".ttf"))
                     names.Add(str);
             }
-            LoadFonts(names.ToArray());
+            LoadFonts(assembly, names.ToArray());
         }
     }
 }
