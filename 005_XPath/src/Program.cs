@@ -3,6 +3,10 @@ using System.Net;
 using TorreRel.IO.CommandLineParsing;
 using TorreRel.IO.CommandLineParsing.Options;
 using TorreRel.HTMLParsing;
+using HtmlAttribute = HtmlAgilityPack.HtmlAttribute;
+using HtmlDocument = HtmlAgilityPack.HtmlDocument;
+using HtmlNode = HtmlAgilityPack.HtmlNode;
+using HtmlNodeCollection = HtmlAgilityPack.HtmlNodeCollection;
 
 namespace XPath
 {
