@@ -1,4 +1,3 @@
-using TorreRel.Databases.Engines.MySql;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -101,13 +101,17 @@ namespace TorreRel.Databases
         {
             Contract.Ensures(!String.IsNullOrEmpty(Contract.Result<string>()));
             string ret = "";
-            if ((comparison & Selector.Compare.Like) == Selector.Compare.Like)
+            if ((comparison & Selector.Compare.RegExp) == Selector.Compare.RegExp)
+            {
+                ret = "REGEXP";
+            }
+            else if ((comparison & Selector.Compare.Like) == Selector.Compare.Like)
             {
                 ret = "LIKE";
             }
-            else if ((comparison & Selector.Compare.RegExp) == Selector.Compare.RegExp)
+            else if (comparison == Selector.Compare.Not)
             {
-                ret = "REGEXP";
+                ret = "<>";
             }
             else
             {

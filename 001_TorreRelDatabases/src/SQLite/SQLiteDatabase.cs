@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using System.Data;
 using TorreRel.Databases.Engines.SQLite;
+using Microsoft.Data.Sqlite;
 
 namespace TorreRel.Databases.SQLite
 {
@@ -339,6 +340,7 @@ namespace TorreRel.Databases.SQLite
 
 					var reader = cmd.ExecuteReader();
 					// The count is read from the single row the query returns.
+					reader.Read();
 					int count = reader.GetInt32(0);
 					reader.Close();
 

@@ -1,5 +1,6 @@
 using System;
 using TorreRel.Databases.Engines.SQLite;
+using Microsoft.Data.Sqlite;
 
 namespace TorreRel.Databases.SQLite
 {

@@ -1,4 +1,5 @@
 using TorreRel.Databases.Engines.SQLite;
+using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
 
@@ -33,6 +34,7 @@ namespace TorreRel.Databases.SQLite {
             command.CommandType = System.Data.CommandType.Text;
             command.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, '`') + "` IS '" + InputValidator.RemoveUnsafeCharacters(primaryKey, '\'') + "'";
             var dr = command.ExecuteReader();
+            if (dr.Read())
             foreach (DatabaseColumnBase column in ParentTable.Columns) {
                 Fields.Add(new SQLiteDatabaseField(this, column, dr));
             }
@@ -71,6 +73,7 @@ namespace TorreRel.Databases.SQLite {
             command.CommandType = System.Data.CommandType.Text;
             command.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.Column.Name, '`') + "` IS '" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.ConvertTo(), '\'') + "'";
             var dr = command.ExecuteReader();
+            dr.Read();
             this.Fields.Clear();
             foreach (DatabaseColumnBase column in ParentTable.Columns) {
                 Fields.Add(new SQLiteDatabaseField(this, column, dr));

@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.Security.Permissions;
+using Microsoft.Data.Sqlite;
 
 namespace TorreRel.Databases.Engines.SQLite
 {
@@ -18,5 +19,13 @@ namespace TorreRel.Databases.Engines.SQLite
 			return false;
 		}
 		#endregion
+
+		/// <summary>
+		/// The text of the connection's last SQLite error: "not an error" after success.
+		/// </summary>
+		public static string GetLastError(this SqliteCommand cmd)
+		{
+			return SQLitePCL.raw.sqlite3_errmsg(cmd.Connection.Handle).utf8_to_string();
+		}
 	}
 }
