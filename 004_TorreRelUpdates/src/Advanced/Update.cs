@@ -136,6 +136,8 @@ namespace TorreRel.Updates.Advanced
                 string address = server.Remove(0, server.IndexOf("://") + 3);
                 if (address.IndexOf("/") != -1)
                     address = address.Remove(address.IndexOf("/"));
+                if (address.LastIndexOf(':') > address.LastIndexOf(']'))
+                    address = address.Remove(address.LastIndexOf(':'));
                 return address;
             }
             else

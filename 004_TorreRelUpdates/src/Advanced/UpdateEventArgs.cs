@@ -98,6 +98,7 @@ namespace TorreRel.Updates.Advanced
                 return;
 
             Update[] possibleArr = possible.ToArray();
+            for (int pass = 1; pass < possibleArr.Length; pass++)
             for (int i = 0; i < possibleArr.Length - 1; i++)
                 if (possibleArr[i].ApplicationVersion > possibleArr[i + 1].ApplicationVersion)
                 {

@@ -135,6 +135,8 @@ namespace TorreRel.Updates.Advanced
                 string address = server;
                 address = address.Remove(0, address.IndexOf("://") + 3);
                 address = address.Remove(address.IndexOf("/"));
+                if (address.LastIndexOf(':') > address.LastIndexOf(']'))
+                    address = address.Remove(address.LastIndexOf(':'));
                 return address;
             }
             return server;
@@ -612,9 +614,10 @@ namespace TorreRel.Updates.Advanced
         private static string CombineWithin(string baseDirectory, string relativePath)
         {
             string combined = System.IO.Path.Combine(baseDirectory, relativePath);
-            string basePath = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory).TrimEnd('\\') + "\\";
+            char separator = System.IO.Path.DirectorySeparatorChar;
+            string basePath = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseDirectory) ? "." : baseDirectory).TrimEnd(separator) + separator;
             string fullPath = System.IO.Path.GetFullPath(string.IsNullOrEmpty(combined) ? "." : combined);
-            if (!(fullPath.TrimEnd('\\') + "\\").StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+            if (!(fullPath.TrimEnd(separator) + separator).StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The path '" + relativePath + "' lies outside of the directory '" + baseDirectory + "'");
             return combined;
         }
