@@ -70,13 +70,13 @@ namespace TorreRel.Net.Web
                 else if(!headerValues.ContainsKey("Content-disposition"))
                     headerValues.Add("Content-disposition", "filename=" + content.FileName);
                 //a requested byte range is returned as a partial response
-                if (request.Arguments.ContainsKey("Range"))
+                if (request.HTTPProperties.ContainsKey("Range"))
                 {
                     //Progressive transfers are chunked based on bytes, so range "875-1099"
                     //means we return bytes 875 through 1099
                     int startIndex = 0;
                     int length = 0;
-                    string range = request.Arguments["Range"];
+                    string range = request.HTTPProperties["Range"];
                     // A Range value not starting with "bytes" is ignored and the whole stream is
                     // returned.
                     if (!range.StartsWith("bytes"))

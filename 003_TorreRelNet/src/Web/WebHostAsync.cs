@@ -175,7 +175,7 @@ namespace TorreRel.Net.Web
                 if (requestProtocol == Protocol.POST)
                     disconnectClient = OnPOSTRequest(client, request, requestData);
 
-                if (requestProtocol == Protocol.DATA)
+                if (requestProtocol == Protocol.Data)
                     disconnectClient = OnDataRequest(client, request, requestData);
 
                 // Only the first bytesRead bytes were filled by this read, so only they are
@@ -258,13 +258,13 @@ namespace TorreRel.Net.Web
             WebRequest webRequest = null;
             WebPropertyList webProperties = GetHTTPProperties(request);
 
-            // Only url-encoded forms honour Expect: 100-continue. Without Expect, the request is
-            // built with an empty content list.
+            // Only url-encoded forms honour Expect: 100-continue. Without Expect, the fields are
+            // read from the body that came with the request.
             if (webProperties["Content-Type"] != null && webProperties["Content-Type"] == "application/x-www-form-urlencoded")
             {
                 if (webProperties["Expect"] == null)
                 {
-                    webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), webProperties, GetQueryParameters(requestUrl), new WebPropertyList(), client);
+                    webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), webProperties, GetQueryParameters(requestUrl), GetContentParameters(request), client);
                 }
                 else if (webProperties["Expect"] != null && webProperties["Expect"] == "100-continue")
                 {

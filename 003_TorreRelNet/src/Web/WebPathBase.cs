@@ -226,12 +226,9 @@ namespace TorreRel.Net.Web
             try
             {
                 dat = packet.PacketData;
-                // The write is started asynchronously, so a failure inside EndWrite never reaches
-                // the caller and OnDataSent fires before the bytes have gone out.
-                netStream.BeginWrite(dat, 0, dat.Length, (e) =>
-                {
-                    netStream.EndWrite(e);
-                }, null);
+                // The write is waited for, so packets go out in order and all of them have gone
+                // out before the host may close the connection.
+                netStream.EndWrite(netStream.BeginWrite(dat, 0, dat.Length, null, null));
                 packet.Parent.Request.HostListener.OnDataSent(dat);
                 dat = null;
                 return true;
