@@ -4,19 +4,24 @@ using System.Net;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using TorreRel.Net.CrashReporting;
 using TorreRel.Net.Web;
 
 namespace WebExample
 {
     /// <summary>
     /// Usage: WebExample.exe port file user password [certificate.pfx pfxPassword]
+    ///        WebExample.exe crash serverUrl user password applicationName [logFolder]
     /// </summary>
     class Program
     {
         static int Main(string[] args)
         {
+            if(args.Length >= 5 && args[0] == "crash")
+                return Crash(args);
             if(args.Length != 4 && args.Length != 6) {
                 Console.WriteLine("Usage: WebExample.exe <port> <file> <user> <password> [<certificate.pfx> <pfx password>]");
+                Console.WriteLine("       WebExample.exe crash <server URL> <user> <password> <application name> [<log folder>]");
                 return 1;
             }
             int port = int.Parse(args[0]);
@@ -54,6 +59,20 @@ namespace WebExample
             Console.ReadLine();
             host.Stop();
             return 0;
+        }
+
+        static int Crash(string[] args)
+        {
+            CrashManager.Server = args[1];
+            CrashManager.Username = args[2];
+            CrashManager.Password = args[3];
+            CrashManager.ApplicationName = args[4];
+            CrashManager.CrashLogFolder = args.Length > 5 ? args[5] : null;
+            CrashManager.Referrer = "WebExample";
+            CrashManager.Application = WebCrashReport.Applications.CrashTestDummy;
+            AppDomain.CurrentDomain.UnhandledException += CrashManager.OnUnhandledException;
+            Console.WriteLine("Crashing on purpose");
+            throw new InvalidOperationException("The example crashed on purpose");
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 
 namespace TorreRel.Tests.UpdateLists
 {
@@ -10,46 +9,38 @@ namespace TorreRel.Tests.UpdateLists
     /// </summary>
     public sealed class FileServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackServer server;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "served-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
-        public readonly Dictionary<string, int> Requests = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> requests = new Dictionary<string, int>();
 
         public FileServer()
         {
             Directory.CreateDirectory(Folder);
-            Url = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            listener.BeginGetContext(Serve, null);
-        }
-
-        private void Serve(IAsyncResult result)
-        {
-            HttpListenerContext context;
-            try { context = listener.EndGetContext(result); } catch { return; }
-            listener.BeginGetContext(Serve, null);
-            string path = context.Request.Url.AbsolutePath.TrimStart('/');
-            lock(Requests)
-                Requests[path] = Requests.TryGetValue(path, out int n) ? n + 1 : 1;
-            string file = Path.Combine(Folder, path);
-            if(File.Exists(file)) {
-                byte[] data = File.ReadAllBytes(file);
-                context.Response.OutputStream.Write(data, 0, data.Length);
-            } else
-                context.Response.StatusCode = 404;
-            context.Response.Close();
+            server = new LoopbackServer("/", context => {
+                string path = context.Request.Url.AbsolutePath.TrimStart('/');
+                lock(requests)
+                    requests[path] = RequestsFor(path) + 1;
+                string file = Path.Combine(Folder, path);
+                if(File.Exists(file)) {
+                    byte[] data = File.ReadAllBytes(file);
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                } else
+                    context.Response.StatusCode = 404;
+                return null;
+            });
+            Url = server.Url;
         }
 
         public int RequestsFor(string path)
         {
-            lock(Requests)
-                return Requests.TryGetValue(path, out int n) ? n : 0;
+            lock(requests)
+                return requests.TryGetValue(path, out int n) ? n : 0;
         }
 
         public void Dispose()
         {
-            listener.Close();
+            server.Dispose();
             Directory.Delete(Folder, true);
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Text;
 using System.Threading;
 using TorreRel.IO.CommandLineParsing;
@@ -12,34 +11,23 @@ namespace TorreRel.Tests.XPath
 {
     public class XPathProgramTests : IDisposable
     {
-        private readonly HttpListener server = new HttpListener();
+        private readonly LoopbackServer server;
         private readonly string url;
         private string cookies;
 
         public XPathProgramTests()
         {
-            int port = 20000 + new Random().Next(20000);
-            url = "http://127.0.0.1:" + port + "/page/";
-            server.Prefixes.Add(url);
-            server.Start();
-            server.BeginGetContext(Serve, null);
-        }
-
-        private void Serve(IAsyncResult result)
-        {
-            HttpListenerContext context;
-            try { context = server.EndGetContext(result); } catch { return; }
-            cookies = context.Request.Headers["Cookie"];
-            byte[] body = Encoding.UTF8.GetBytes("<html><body><p id=\"c\">text</p><img src=\"a.png\" alt=\"x\"><img src=\"b.png\"></body></html>");
-            context.Response.ContentType = "text/html";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-            server.BeginGetContext(Serve, null);
+            server = new LoopbackServer("/page/", context => {
+                cookies = context.Request.Headers["Cookie"];
+                context.Response.ContentType = "text/html";
+                return "<html><body><p id=\"c\">text</p><img src=\"a.png\" alt=\"x\"><img src=\"b.png\"></body></html>";
+            });
+            url = server.Url;
         }
 
         public void Dispose()
         {
-            server.Close();
+            server.Dispose();
         }
 
         private static Process Start(string arguments, StringBuilder output)

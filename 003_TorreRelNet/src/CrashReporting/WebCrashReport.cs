@@ -51,7 +51,7 @@ namespace TorreRel.Net.CrashReporting
             // the caller rather than this library.
             nvc.Add("applicationversion", AssemblyInformation.GetAssemblyVersion(Assembly.GetCallingAssembly()).ToString());
             nvc.Add("userprivileges", getUserPrivileges().ToString());
-            WebClient client = new WebClient();
+            System.Net.WebClient client = new System.Net.WebClient();
             client.Headers[HttpRequestHeader.Referer] = referer;
             client.Headers[credentials.FieldName] = credentials.HeaderValue;
             string response = null;

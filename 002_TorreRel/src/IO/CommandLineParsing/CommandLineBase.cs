@@ -96,8 +96,7 @@ namespace TorreRel.IO.CommandLineParsing
         public virtual void ShowHeader()
         {
             Assembly assembly = GetType().Assembly;
-            AssemblyTitleAttribute title = (AssemblyTitleAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyTitleAttribute));
-            WriteLine((title != null ? title.Title : assembly.GetName().Name) + " " + assembly.GetName().Version);
+            WriteLine(AssemblyInformation.GetAssemblyTitle(assembly) + " " + AssemblyInformation.GetAssemblyVersion(assembly));
             foreach(Option option in declared) {
                 OptionAttribute a = option.Attribute;
                 string usage = a.IsAnonymous ? "<" + a.Name + ">" : "--" + a.Name + (a.ValuePresence == OptionAttributeValuePresence.NoValue ? "" : "=<value>");
