@@ -240,15 +240,21 @@ namespace TorreRel.Windows.Win7API.Dialogs
             LinkLabel label = new LinkLabel { AutoSize = true, MaximumSize = new Size(490, 0) };
             string text = "";
             Regex link = new Regex("<a href=\"([^\"]*)\">(.*?)</a>");
+            MatchCollection links = link.Matches(p.Text);
             int last = 0;
-            foreach (Match m in link.Matches(p.Text))
+            foreach (Match m in links)
             {
-                text += p.Text.Substring(last, m.Index - last);
-                label.Links.Add(text.Length, m.Groups[2].Length, m.Groups[1].Value);
-                text += m.Groups[2].Value;
+                text += p.Text.Substring(last, m.Index - last) + m.Groups[2].Value;
                 last = m.Index + m.Length;
             }
             label.Text = text + p.Text.Substring(last);
+            label.Links.Clear();
+            int removed = 0;
+            foreach (Match m in links)
+            {
+                label.Links.Add(m.Index - removed, m.Groups[2].Length, m.Groups[1].Value);
+                removed += m.Length - m.Groups[2].Length;
+            }
             label.LinkClicked += (o, e) =>
             {
                 if (p.HyperlinkClick != null)

@@ -6,7 +6,6 @@ using TorreRel.IO.FileHandling;
 using TorreRel.Updates.Advanced;
 using System.Threading;
 using System.Diagnostics;
-using TorreRel.IO.Conversion;
 using TorreRel.IO;
 
 
@@ -176,10 +175,10 @@ namespace TorreRel.Updates.Automatic
                                 // application folders.
                                 string subdir = Path.GetDirectoryName(file.FullName).Remove(0, Path.Combine(updatesFolder, newVersion).Length); //Get subdirs (if any).
                                 string fileSubdir = file.FullName.Remove(0, Path.Combine(updatesFolder, newVersion).Length);
-                                if (subdir.StartsWith("\\"))
+                                if (subdir.StartsWith(Path.DirectorySeparatorChar.ToString()))
                                     subdir = subdir.Remove(0, 1);
 
-                                if (fileSubdir.StartsWith("\\"))
+                                if (fileSubdir.StartsWith(Path.DirectorySeparatorChar.ToString()))
                                     fileSubdir = fileSubdir.Remove(0, 1);
                                 CreateDirectoryRecursive(Path.Combine(Path.Combine(updatesFolder, oldVersion), subdir), op); //Create the old directory so that we can copy the old file to the old directory
                                 // A file is backed up only when it exists and has no backup yet,

@@ -260,7 +260,7 @@ namespace TorreRel.Updates.Automatic
         {
             get
             {
-                return Process.GetCurrentProcess().MainModule.FileName;
+                return Application.ExecutablePath;
             }
         }
 
