@@ -28,6 +28,16 @@ namespace TorreRel.Databases
         }
 
         /// <summary>
+        /// Attaches the field to a record and takes its value from the reader's current row, at
+        /// the column's index.
+        /// </summary>
+        internal DatabaseFieldBase(DatabaseRecordBase record, DatabaseColumnBase column, System.Data.IDataRecord reader)
+            : this(record, column)
+        {
+            this._value = reader.GetValue(column.Index);
+        }
+
+        /// <summary>
         /// Construct a new, unattached field for a temp-record
         /// </summary>
         /// <param name="column">The parent column</param>

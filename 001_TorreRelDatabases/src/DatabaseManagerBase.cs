@@ -75,6 +75,43 @@ namespace TorreRel.Databases
 		public abstract bool CreateDatabase(string databaseName, CreationParameters flags);
 
 		/// <summary>
+		/// Creates a database as CreationParameters asks when the name is taken (ignoring case):
+		/// Skip keeps it, Replace removes it first, Rename uses the first free name_0 ... name_99.
+		/// The create function makes the database under the name it is given.
+		/// </summary>
+		protected bool CreateDatabase(string databaseName, CreationParameters flags, Func<string, bool> create)
+		{
+			Contract.Requires<ArgumentException>(!string.IsNullOrEmpty(databaseName));
+			Contract.Requires<ArgumentException>(InputValidator.IsSafeInput(databaseName));
+			string name = databaseName;
+			DatabaseBase old = this[name];
+			if (old != null)
+			{
+				if (flags == CreationParameters.Skip)
+					return true;
+				if (flags == CreationParameters.Replace)
+				{
+					name = old.Name;
+					if (!RemoveDatabase(old))
+						return false;
+				}
+				else
+				{
+					name = null;
+					for (int i = 0; i <= 99 && name == null; i++)
+						if (this[old.Name + "_" + i] == null)
+							name = old.Name + "_" + i;
+					if (name == null)
+						return false;
+				}
+			}
+			if (!create(name))
+				return false;
+			OnDatabaseCreated(name);
+			return true;
+		}
+
+		/// <summary>
 		/// Removes a database from the server. 
 		/// </summary>
 		/// <param name="database">Database to remove.</param>

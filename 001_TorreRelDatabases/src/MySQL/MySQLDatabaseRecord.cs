@@ -22,15 +22,12 @@ namespace TorreRel.Databases.MySQL {
             var mySqlCommand = new MySqlCommand();
             mySqlCommand.Connection = (ParentTable.ParentDatabase.ParentServer.DatabaseConnection as MySqlConnection);
             mySqlCommand.CommandType = System.Data.CommandType.Text;
-            // PrimaryKey is read here before it is assigned further down, so this query relies on
-            // whatever the base constructor left in it. Identifiers are built into the text with
-            // backticks removed, so a name cannot close its quoting; the key value goes in as a
-            // parameter.
-            mySqlCommand.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.Column.Name, new char[] { '`' }) + "` = @primaryKey";
+            // Identifiers are built into the text with backticks removed, so a name cannot close
+            // its quoting; the key value goes in as a parameter.
+            mySqlCommand.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, new char[] { '`' }) + "` = @primaryKey";
             mySqlCommand.Parameters.AddWithValue("@primaryKey", primaryKey);
-            // The reader is never advanced with Read() before the fields are built, so each
-            // MySQLDatabaseField receives it in its initial position.
             var mySqlDataReader = mySqlCommand.ExecuteReader();
+            if (mySqlDataReader.Read())
             foreach (var column in ParentTable.Columns) {
                 Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
             }
@@ -75,8 +72,9 @@ namespace TorreRel.Databases.MySQL {
             mySqlCommand.Connection = (ParentTable.ParentDatabase.ParentServer.DatabaseConnection as MySqlConnection);
             mySqlCommand.CommandType = System.Data.CommandType.Text;
             mySqlCommand.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.Column.Name, new char[] { '`' }) + "` = @primaryKey";
-            mySqlCommand.Parameters.AddWithValue("@primaryKey", PrimaryKey.ConvertTo<string>());
+            mySqlCommand.Parameters.AddWithValue("@primaryKey", PrimaryKey.ConvertTo());
             var mySqlDataReader = mySqlCommand.ExecuteReader();
+            mySqlDataReader.Read();
             // Fields is cleared only after ExecuteReader returns, so a failing query leaves the
             // old fields in place.
             Fields.Clear();

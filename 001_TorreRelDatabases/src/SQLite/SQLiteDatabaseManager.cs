@@ -61,29 +61,10 @@ namespace TorreRel.Databases.SQLite
 
         public override bool CreateDatabase(string databaseName, CreationParameters flags)
         {
-            Contract.Requires<ArgumentException>(!string.IsNullOrEmpty(databaseName));
-            Contract.Requires<ArgumentException>(InputValidator.IsSafeInput(databaseName));
-            string name = databaseName;
-            DatabaseBase old = this[name];
-            if(old != null) {
-                if(flags == CreationParameters.Skip)
-                    return true;
-                if(flags == CreationParameters.Replace) {
-                    name = old.Name;
-                    if(!RemoveDatabase(old))
-                        return false;
-                } else {
-                    name = null;
-                    for(int i = 0; i <= 99 && name == null; i++)
-                        if(this[old.Name + "_" + i] == null)
-                            name = old.Name + "_" + i;
-                    if(name == null)
-                        return false;
-                }
-            }
-            new SQLiteDatabase(this, PathOf(name)).Disconnect();
-            OnDatabaseCreated(name);
-            return true;
+            return CreateDatabase(databaseName, flags, name => {
+                new SQLiteDatabase(this, PathOf(name)).Disconnect();
+                return true;
+            });
         }
 
         public override bool RemoveDatabase(DatabaseBase database)
