@@ -1,4 +1,4 @@
-// Stand-in for the Windows task dialog wrapper (TaskDialog of the Windows API Code Pack style),
+// Stand-in for the wrapper of the Windows task dialog (TaskDialog),
 // which this machine does not have: a plain Windows Forms window with the caption, instruction,
 // text, icon, progress bar, buttons, expandable details and footer check box of the dialog.
 using System;
