@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 
 namespace TorreRel.Databases
 {
@@ -85,7 +86,9 @@ namespace TorreRel.Databases
         public bool AddRecord(DatabaseRecordBase record)
         {
             Contract.Requires<ArgumentNullException>(record != null);
-            return Execute("INSERT INTO " + QuotedName + " (" + QueryGenerators.Columns(record) + ") VALUES (" + QueryGenerators.Values(record) + ")") > 0;
+            object[] values = record.Fields.Select(f => (object)f.ConvertTo()).ToArray();
+            string parameters = string.Join(", ", Enumerable.Range(0, values.Length).Select(i => "@p" + i));
+            return Execute("INSERT INTO " + QuotedName + " (" + QueryGenerators.Columns(record) + ") VALUES (" + parameters + ")", values) > 0;
         }
 
         /// <summary>

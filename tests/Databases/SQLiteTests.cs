@@ -148,6 +148,10 @@ namespace TorreRel.Tests.Databases
             Assert.True(table["1"].Remove());
             Assert.Null(table["1"]);
             Assert.Equal(2, table.Records.Count);
+
+            Assert.True(table.AddRecord(new SQLiteDatabaseRecord(new SQLiteDatabaseField(table.Columns["id"], 4), new SQLiteDatabaseField(table.Columns["name"], "O'Neill's"))));
+            Assert.Equal("O'Neill's", table["4"]["name"].Value);
+            Assert.IsType<DBNull>(table["4"]["price"].Value);
         }
 
         [Theory]
