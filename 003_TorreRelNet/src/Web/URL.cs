@@ -1,5 +1,3 @@
-using System;
-
 namespace TorreRel.Net.Web
 {
     /// <summary>
