@@ -192,14 +192,16 @@ namespace TorreRel.Databases
             get
             {
                 // Three references at pointer size, plus the size of the value, plus 4. Text counts
-                // two bytes a character, a byte array its length, DBNull nothing, and other values
-                // their marshalled size. For an Int32 value in a 64-bit process: 8 + 8 + 8 + 4 + 4 = 32.
+                // two bytes a character, a byte array its length, DBNull nothing, a DateTime the 8
+                // bytes of its ticks, and other values their marshalled size. For an Int32 value in
+                // a 64-bit process: 8 + 8 + 8 + 4 + 4 = 32.
                 return IntPtr.Size // parent table
                     + IntPtr.Size // parent record
                     + IntPtr.Size // column
                     + (this._value is string ? ((string)this._value).Length * 2
                         : this._value is byte[] ? ((byte[])this._value).Length
                         : this._value == null || this._value is DBNull ? 0
+                        : this._value is DateTime ? sizeof(long)
                         : System.Runtime.InteropServices.Marshal.SizeOf(this._value)) // _value
                     + 4;
             }

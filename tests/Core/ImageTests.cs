@@ -48,6 +48,10 @@ namespace TorreRel.Tests.Core
 
             objects.Remove("removed");
             Assert.Throws<ArgumentException>(() => removed.Width);
+            Assert.Null(objects["removed"]);
+            objects.Remove("removed");
+            objects.Add("removed", brush = new SolidBrush(Color.Green));
+            Assert.Same(brush, objects["removed"]);
             Assert.Equal(2, image.Width);
             objects.Dispose();
             Assert.Throws<ArgumentException>(() => image.Width);

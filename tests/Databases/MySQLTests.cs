@@ -134,6 +134,15 @@ namespace TorreRel.Tests.Databases
 
             Assert.True(table["1"].Remove());
             Assert.Equal(2, table.Records.Count);
+
+            DatabaseBase database = server[prefix];
+            Assert.True(database.CreateTable("sales", CreationParameters.Skip, new MySQLDatabaseColumn("sold", "DATETIME", ColumnFlags.None)));
+            DatabaseTableBase sales = database["sales"];
+            Assert.True(sales.AddRecord(new MySQLDatabaseRecord(new MySQLDatabaseField(sales.Columns["sold"], new DateTime(2026, 12, 13, 8, 30, 0)))));
+            DatabaseRecordBase sale = sales.Records.Single();
+            Assert.Equal(new DateTime(2026, 12, 13, 8, 30, 0), sale["sold"].Value);
+            Assert.Equal(3 * IntPtr.Size + 8 + 4, sale["sold"].CacheSize);
+            Assert.Equal(server.Databases.Sum(d => d.CacheSize), server.UsedCache);
         }
     }
 }

@@ -91,6 +91,7 @@ namespace TorreRel.Drawing.Drawing
                 regions[id].Dispose();
                 regions.Remove(id);
             }
+            lookupTable.Remove(id);
         }
 
         /// <summary>
