@@ -23,10 +23,16 @@ namespace TorreRel.Tests.Net
 
         public WebHostTests()
         {
+            port = FreePort();
+        }
+
+        private static int FreePort()
+        {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -48,6 +54,7 @@ namespace TorreRel.Tests.Net
             host.Pages.Add(new WebContentDynamic("/error", r => new DynamicContent { ErrorMessage = "custom error", ContentMimeType = "text/plain" }));
             host.Pages.Add(new WebContentDynamic("/throws", r => { throw new IOException(); }));
             host.Pages.Add(new WebRedirect("/old", "/index.html"));
+            host.Pages.Add(new WebContentDynamic("/agent", r => new DynamicContent { ContentStream = new MemoryStream(Encoding.UTF8.GetBytes(r.Client.UserAgent ?? "none")), ContentMimeType = "text/plain" }));
             host.Pages.Add(new WebContentDynamic("/echo", r => new DynamicContent {
                 ContentMimeType = "text/plain",
                 ContentStream = new MemoryStream(Encoding.UTF8.GetBytes(string.Join("&", r.Arguments.Select(a => a.Key + "=" + a.Value)) + "|" + string.Join("&", r.POST.Select(a => a.Key)) + "|" + (r.Data == null ? "" : Encoding.UTF8.GetString(r.Data))
@@ -130,6 +137,8 @@ namespace TorreRel.Tests.Net
             Assert.Equal("filename=guide.txt", guide.Headers["Content-disposition"]);
             Assert.Equal("<p>index</p>", Get("/index.html").Body);
             Assert.Equal("<p>index</p>", Get("/index.html").Body);
+            Assert.Equal("Agent/2.0", Get("/agent", "User-Agent: Agent/2.0\r\n").Body);
+            Assert.Equal("none", Get("/agent").Body);
             host.CaseSensitivePaths = true;
             Assert.Equal("guide", Get("/docs/Guide.txt").Body);
             Assert.Null(Get("/docs/guide.TXT"));
@@ -192,19 +201,43 @@ namespace TorreRel.Tests.Net
             Assert.Equal("q=1&a=1&b=two words|a&b||True|", Request(form + "\r\na=1&b=two+words").Body);
             Assert.Equal("||raw bytes|True|", Request("POST /echo HTTP/1.1\r\nContent-Type: application/octet-stream\r\n\r\nraw bytes").Body);
 
+            Assert.Equal("q=1&a=1&b=two words|a&b||True|", AfterContinue(form, "a=1&b=two+words").Body);
+            // Raw data sent after 100 Continue is kept as the request's data.
+            Assert.Equal("||raw bytes|True|", AfterContinue("POST /echo HTTP/1.1\r\nContent-Type: application/octet-stream\r\nContent-Length: 9\r\n", "raw bytes").Body);
+        }
+
+        /// <summary>
+        /// Sends the headers with Expect: 100-continue, waits for 100 Continue, then sends the body.
+        /// </summary>
+        private Reply AfterContinue(string headers, string body)
+        {
             using(TcpClient client = new TcpClient("127.0.0.1", port)) {
                 client.ReceiveTimeout = 10000;
                 NetworkStream stream = client.GetStream();
-                byte[] headers = Encoding.UTF8.GetBytes(form + "Expect: 100-continue\r\n\r\n");
-                stream.Write(headers, 0, headers.Length);
+                byte[] data = Encoding.UTF8.GetBytes(headers + "Expect: 100-continue\r\n\r\n");
+                stream.Write(data, 0, data.Length);
                 byte[] buffer = new byte[25];
                 int read = 0;
                 while(read < buffer.Length)
                     read += stream.Read(buffer, read, buffer.Length - read);
                 Assert.Equal("HTTP/1.1 100 Continue\r\n\r\n", Encoding.UTF8.GetString(buffer));
-                byte[] body = Encoding.UTF8.GetBytes("a=1&b=two+words");
-                stream.Write(body, 0, body.Length);
-                Assert.Equal("q=1&a=1&b=two words|a&b||True|", Parse(ReadToEnd(stream)).Body);
+                data = Encoding.UTF8.GetBytes(body);
+                stream.Write(data, 0, data.Length);
+                return Parse(ReadToEnd(stream));
+            }
+        }
+
+        [Fact]
+        public void StoppedHostsStartAgain()
+        {
+            // A program's process, unlike the test host's, ends on an exception in the accept callback.
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestProgram.exe"), "restart " + port + " " + FreePort()) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using(Process program = Process.Start(info)) {
+                Assert.Equal("started", program.StandardOutput.ReadLine());
+                Assert.Equal("restarted", Get("/").Body);
+                program.StandardInput.WriteLine();
+                Assert.True(program.WaitForExit(10000));
+                Assert.Equal(0, program.ExitCode);
             }
         }
 

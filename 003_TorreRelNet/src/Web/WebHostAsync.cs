@@ -46,7 +46,8 @@ namespace TorreRel.Net.Web
                 return false;
 
             HostListener.Start();
-            HostListener.BeginAcceptTcpClient(OnClientConnecting, null);
+            Listening = true;
+            HostListener.BeginAcceptTcpClient(OnClientConnecting, HostListener.Server);
 
             return true;
         }
@@ -60,7 +61,8 @@ namespace TorreRel.Net.Web
             // the given port.
             HostListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
             HostListener.Start();
-            HostListener.BeginAcceptTcpClient(OnClientConnecting, null);
+            Listening = true;
+            HostListener.BeginAcceptTcpClient(OnClientConnecting, HostListener.Server);
 
             return true;
         }
@@ -72,7 +74,8 @@ namespace TorreRel.Net.Web
 
             HostListener = new TcpListener(new IPEndPoint(address, port));
             HostListener.Start();
-            HostListener.BeginAcceptTcpClient(OnClientConnecting, null);
+            Listening = true;
+            HostListener.BeginAcceptTcpClient(OnClientConnecting, HostListener.Server);
 
             return true;
         }
@@ -82,6 +85,7 @@ namespace TorreRel.Net.Web
             if (!Listening)
                 return;
 
+            Listening = false;
             HostListener.Stop();
             // Each call must shrink ConnectedClients, since this loop only ends when the list is
             // empty; index 0 is always the next client to drop.
@@ -99,9 +103,9 @@ namespace TorreRel.Net.Web
             if (!result.IsCompleted)
                 return;
 
-            // Stop can run while an accept is pending. EndAcceptTcpClient must not be called on a
-            // listener that is no longer listening.
-            if (HostListener == null || !Listening)
+            // Stop can run while an accept is pending, and Start can follow before its callback
+            // runs. EndAcceptTcpClient must not be called for the socket of a stopped listener.
+            if (HostListener == null || !Listening || result.AsyncState != HostListener.Server)
                 return;
 
             TcpClient connectedClient = HostListener.EndAcceptTcpClient(result);
@@ -123,7 +127,7 @@ namespace TorreRel.Net.Web
                 clientStream.BeginRead(client.ReadBuffer, 0, client.ReadBuffer.Length, OnClientReadReady, client);
 
             // Now we start listening for the next client
-            HostListener.BeginAcceptTcpClient(OnClientConnecting, null);
+            HostListener.BeginAcceptTcpClient(OnClientConnecting, HostListener.Server);
         }
 
         private void OnServerAuthenticated(IAsyncResult result)
@@ -220,6 +224,7 @@ namespace TorreRel.Net.Web
 
             WebRequest webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), GetHTTPProperties(request), GetQueryParameters(requestUrl), new WebPropertyList(), client);
             client.LastRequest = webRequest;
+            client.UserAgent = webRequest.UserAgent;
 
             OnRequestRecieved(webRequest);
             WebResponse response = requestedPage.PreUserRequestHandler(webRequest);
@@ -258,8 +263,8 @@ namespace TorreRel.Net.Web
             WebRequest webRequest = null;
             WebPropertyList webProperties = GetHTTPProperties(request);
 
-            // Only url-encoded forms honour Expect: 100-continue. Without Expect, the fields are
-            // read from the body that came with the request.
+            // Url-encoded forms with Expect: 100-continue wait for their body. Without Expect, the
+            // fields are read from the body that came with the request.
             if (webProperties["Content-Type"] != null && webProperties["Content-Type"] == "application/x-www-form-urlencoded")
             {
                 if (webProperties["Expect"] == null)
@@ -274,14 +279,17 @@ namespace TorreRel.Net.Web
                     client.AwaitingData = true; // This forces us to wait for another request, which will contain the data from the client
                 }
             }
-            else // Expect is ignored because everything else besides Request Parameters is a binary blob
+            else // Everything else besides Request Parameters is a binary blob
             {
                 // Any other content type takes the whole received buffer as its content data in
-                // this one read.
+                // this one read; with Expect: 100-continue and no data yet, the page answers 100
+                // and the data is kept by OnDataRequest from the next read.
                 webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), webProperties, GetQueryParameters(requestUrl), GetContentData(requestData), client);
+                client.AwaitingData = webProperties["Expect"] == "100-continue" && webRequest.Data.Length == 0;
             }
 
             client.LastRequest = webRequest;
+            client.UserAgent = webRequest.UserAgent;
 
             OnRequestRecieved(webRequest);
             WebResponse response = requestedPage.PreUserRequestHandler(webRequest);

@@ -32,10 +32,10 @@ namespace TorreRel.Net.Web
 
         public TcpListener HostListener { get; protected set; }
 
-        public bool Listening
-        {
-            get { return HostListener != null && HostListener.Server.IsBound; }
-        }
+        /// <summary>
+        /// True from Start until Stop.
+        /// </summary>
+        public bool Listening { get; protected set; }
 
         /// <summary>
         /// A copy of the clients connected now.
