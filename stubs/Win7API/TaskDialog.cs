@@ -176,7 +176,7 @@ namespace TorreRel.Windows.Win7API.Dialogs
             form.Controls.Clear();
             form.Text = p.Caption;
             form.ControlBox = p.Cancelable;
-            FlowLayoutPanel panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12), MaximumSize = new Size(520, 0) };
+            FlowLayoutPanel panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Padding = new Padding(12), MaximumSize = new Size(520, 0) };
             Icon icon = IconOf(p.Icon);
             if (icon != null)
                 panel.Controls.Add(new PictureBox { Image = icon.ToBitmap(), Size = new Size(32, 32) });
@@ -227,6 +227,7 @@ namespace TorreRel.Windows.Win7API.Dialogs
                 panel.Controls.Add(box);
             }
             form.Controls.Add(panel);
+            panel.Size = panel.PreferredSize;
             form.ResumeLayout();
         }
 

@@ -48,8 +48,12 @@ namespace TorreRel.Tests.Net
 
         private int Crash(string password, string logFolder)
         {
-            string arguments = "crash " + url + " reporter " + password + " \"Crash Test\"" + (logFolder == null ? "" : " \"" + logFolder + "\"");
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebExample.exe"), arguments) { UseShellExecute = false, RedirectStandardError = true };
+            return Run("WebExample.exe", "crash " + url + " reporter " + password + " \"Crash Test\"" + (logFolder == null ? "" : " \"" + logFolder + "\""));
+        }
+
+        internal static int Run(string program, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program), arguments) { UseShellExecute = false, RedirectStandardError = true };
             using(Process process = Process.Start(info)) {
                 process.StandardError.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
@@ -87,6 +91,10 @@ namespace TorreRel.Tests.Net
             Assert.NotEqual(0, Crash("s3cret", null));
             Assert.False(Directory.Exists(logs));
             Assert.Equal(2, reports.Count);
+
+            // The report names the version of the program that crashed, not the library's.
+            Assert.NotEqual(0, Run("TestProgram.exe", "crash " + url + " reporter s3cret"));
+            Assert.Equal("3.2.1.0", reports.Last()["applicationversion"]);
         }
 
         [Fact]

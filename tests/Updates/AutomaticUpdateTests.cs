@@ -118,10 +118,12 @@ namespace TorreRel.Tests.UpdateLists
         [Fact]
         public void StartUpdateStartsTheNewProgram()
         {
-            var update = Updates.ProcessXML(UpdateListTests.List(UpdateListTests.UpdateElement("2.0", ""))).LatestVersion;
-            Program("updates/2.0");
-            AutomaticUpdates.StartUpdate(update, new DirectoryInfo(Path.Combine(root, "updates")));
-            Assert.Equal("update=[1];" + Application.StartupPath + ";" + Path.Combine(root, "updates") + ";2.0;1.0.0.0", WaitForFile(Path.Combine(root, "updates", "2.0", "args.txt")));
+            // A program at 3.2.1 starts the update; the old version passed on is the program's.
+            string list = Write("updates.xml", UpdateListTests.List(UpdateListTests.UpdateElement("2.0", "")));
+            Recorder(Path.Combine(root, "updates", "2.0", "TestProgram.exe"));
+            Assert.Equal(0, TorreRel.Tests.Net.CrashReportTests.Run("TestProgram.exe", "update " + list + " " + Path.Combine(root, "updates")));
+            string programFolder = Path.GetDirectoryName(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestProgram.exe"));
+            Assert.Equal("update=[1];" + programFolder + ";" + Path.Combine(root, "updates") + ";2.0;3.2.1.0", WaitForFile(Path.Combine(root, "updates", "2.0", "args.txt")));
         }
     }
 }

@@ -24,6 +24,7 @@ namespace TorreRel.Tests.UpdateLists
                 string file = Path.Combine(Folder, path);
                 if(File.Exists(file)) {
                     byte[] data = File.ReadAllBytes(file);
+                    context.Response.ContentLength64 = data.Length;
                     context.Response.OutputStream.Write(data, 0, data.Length);
                 } else
                     context.Response.StatusCode = 404;

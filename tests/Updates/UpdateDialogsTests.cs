@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -82,6 +83,18 @@ namespace TorreRel.Tests.UpdateLists
             return (string)form.Invoke((Func<string>)(() => string.Join("\n", All(form).Select(c => c.Text))));
         }
 
+        /// <summary>
+        /// Asserts that every control that shows lies inside the window's client area.
+        /// </summary>
+        private static void AssertInside(Form form)
+        {
+            form.Invoke((MethodInvoker)(() => {
+                Rectangle client = form.RectangleToScreen(form.ClientRectangle);
+                foreach(Control control in All(form).Where(c => c.Visible))
+                    Assert.True(client.Contains(control.Parent.RectangleToScreen(control.Bounds)), control.GetType().Name + " \"" + control.Text + "\" at " + control.Parent.RectangleToScreen(control.Bounds) + " outside " + client);
+            }));
+        }
+
         private static void Click(Form form, string text)
         {
             form.Invoke((MethodInvoker)(() => {
@@ -150,9 +163,15 @@ namespace TorreRel.Tests.UpdateLists
             Start(PlaceProgram("2.0"), false);
             Click(WaitForDialog("Caption available"), "Download");
             Form failed = WaitForDialog("Caption nomirror");
-            Assert.Contains("could not find a mirror", Texts(failed));
+            string texts = Texts(failed);
+            Assert.Contains("could not find a mirror", texts);
+            Assert.Contains("please contact us at help@author.example or through our website at Author", texts);
             Assert.Equal(new[] { "available 2.0", "automatic off", "nomirror" }, events);
+            AssertInside(failed);
             Click(failed, "OK");
+            for(int i = 0; i < 50 && Application.OpenForms.Count > 0; i++)
+                Thread.Sleep(100);
+            Assert.Empty(Application.OpenForms);
         }
 
         [Fact]
@@ -165,6 +184,7 @@ namespace TorreRel.Tests.UpdateLists
             string texts = Texts(failed);
             Assert.Contains("Show Error Details", texts);
             Assert.Contains("invalid MD5 Sum", texts);
+            AssertInside(failed);
             Assert.Equal(new[] { "available 2.0", "automatic off", "downloading", "failed ApplicationException" }, events);
             Click(failed, "OK");
         }

@@ -122,6 +122,7 @@ namespace TorreRel.Tests.UpdateLists
             Assert.Equal(1, server.RequestsFor("updates.xml"));
             Assert.Equal(new Version(3, 0), Fetch(false, out failure).LatestVersion.ApplicationVersion);
 
+            // A third check reaches the server only when the first two gave their connections back.
             File.WriteAllText(Path.Combine(server.Folder, "updates.xml"), List("<Update/>"));
             Assert.Null(Fetch(false, out failure));
             Assert.IsType<XmlException>(failure);

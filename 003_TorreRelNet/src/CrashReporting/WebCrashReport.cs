@@ -47,9 +47,9 @@ namespace TorreRel.Net.CrashReporting
             // IntPtr.Size is 4 in a 32-bit process and 8 in a 64-bit one.
             nvc.Add("platform", IntPtr.Size.ToString());
             nvc.Add("applicationid", applicationID.ToString());
-            // The version comes from the assembly that called this method, so the report describes
-            // the caller rather than this library.
-            nvc.Add("applicationversion", AssemblyInformation.GetAssemblyVersion(Assembly.GetCallingAssembly()).ToString());
+            // The version comes from the program's entry assembly, so the report describes the
+            // application rather than this library; where a host has none, from the caller.
+            nvc.Add("applicationversion", AssemblyInformation.GetAssemblyVersion(Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).ToString());
             nvc.Add("userprivileges", getUserPrivileges().ToString());
             System.Net.WebClient client = new System.Net.WebClient();
             client.Headers[HttpRequestHeader.Referer] = referer;

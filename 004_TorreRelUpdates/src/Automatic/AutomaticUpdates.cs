@@ -47,7 +47,7 @@ namespace TorreRel.Updates.Automatic
                 Path.Combine(
                     Path.Combine(updatesDirectory.FullName, update.ApplicationVersion.ToString()), Path.GetFileName(Application.ExecutablePath))
                 , 
-                "update=[1];" + Application.StartupPath + ";" + updatesDirectory.FullName + ";" + update.ApplicationVersion.ToString() + ";" + AssemblyInformation.GetAssemblyVersion().ToString());
+                "update=[1];" + Application.StartupPath + ";" + updatesDirectory.FullName + ";" + update.ApplicationVersion.ToString() + ";" + AssemblyInformation.GetAssemblyVersion(System.Reflection.Assembly.GetEntryAssembly()).ToString());
 
             // Asks for elevation only when the install folder cannot be written, since replacing
             // files there needs that access.
