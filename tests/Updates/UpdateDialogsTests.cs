@@ -95,6 +95,13 @@ namespace TorreRel.Tests.UpdateLists
             }));
         }
 
+        private static void AssertAllClosed()
+        {
+            for(int i = 0; i < 50 && Application.OpenForms.Count > 0; i++)
+                Thread.Sleep(100);
+            Assert.Empty(Application.OpenForms);
+        }
+
         private static void Click(Form form, string text)
         {
             form.Invoke((MethodInvoker)(() => {
@@ -141,9 +148,7 @@ namespace TorreRel.Tests.UpdateLists
             Assert.Equal("new library", File.ReadAllText(Path.Combine(temp, "2.0", "lib.dll")));
             string args = File.ReadAllText(Path.Combine(temp, "2.0", "args.txt")).Trim();
             Assert.Equal("update=[1];" + AppDomain.CurrentDomain.BaseDirectory + ";" + temp + ";2.0;1.0", args);
-            for(int i = 0; i < 50 && Application.OpenForms.Count > 0; i++)
-                Thread.Sleep(100);
-            Assert.Empty(Application.OpenForms);
+            AssertAllClosed();
         }
 
         [Fact]
@@ -169,9 +174,7 @@ namespace TorreRel.Tests.UpdateLists
             Assert.Equal(new[] { "available 2.0", "automatic off", "nomirror" }, events);
             AssertInside(failed);
             Click(failed, "OK");
-            for(int i = 0; i < 50 && Application.OpenForms.Count > 0; i++)
-                Thread.Sleep(100);
-            Assert.Empty(Application.OpenForms);
+            AssertAllClosed();
         }
 
         [Fact]

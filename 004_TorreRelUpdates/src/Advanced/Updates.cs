@@ -281,7 +281,8 @@ namespace TorreRel.Updates.Advanced
                         return;
                     }
                     string xmlString = streamRead != null ? streamRead.ReadToEnd() : null;
-                    // Closing the reader closes the response, which gives its connection back for the next check.
+                    // Closing the reader closes the response, which gives its connection back for
+                    // the next check.
                     if (streamRead != null)
                         streamRead.Close();
                     LastUpdateCheck = DateTime.Now;
