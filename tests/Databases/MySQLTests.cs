@@ -126,6 +126,8 @@ namespace TorreRel.Tests.Databases
             Assert.Equal("pear", copy["name"].Value);
             Assert.True(copy.Update());
             Assert.Equal("nashi", copy["name"].Value);
+            Assert.True(copy.UpdateField(copy["price"], 3.25));
+            Assert.Equal(3.25, table["2"]["price"].Value);
 
             Assert.Equal(new[] { "nashi", "plum" }, table.Select(new Selector("price", 3, Selector.Compare.Greater)).Select(r => (string)r["name"].Value));
             Assert.Equal(new[] { "apple", "plum" }, table.Select(new Selector("name", "^(a|pl)", Selector.Compare.RegExp)).Select(r => (string)r["name"].Value));

@@ -141,6 +141,8 @@ namespace TorreRel.Tests.Databases
             Assert.Equal(3.0, copy["price"].Value);
             Assert.True(copy.Update());
             Assert.Equal(8.25, copy["price"].Value);
+            Assert.True(copy.UpdateField(copy["price"], 6.5));
+            Assert.Equal(6.5, table["2"]["price"].Value);
 
             Assert.True(table.UpdateRecord(copy, new SQLiteDatabaseRecord(new SQLiteDatabaseField(table.Columns["name"], "nashi"), new SQLiteDatabaseField(table.Columns["price"], 2))));
             Assert.Equal("nashi", copy["name"].Value);

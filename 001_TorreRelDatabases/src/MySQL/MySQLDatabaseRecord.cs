@@ -26,12 +26,13 @@ namespace TorreRel.Databases.MySQL {
             // its quoting; the key value goes in as a parameter.
             mySqlCommand.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, new char[] { '`' }) + "` = @primaryKey";
             mySqlCommand.Parameters.AddWithValue("@primaryKey", primaryKey);
-            var mySqlDataReader = mySqlCommand.ExecuteReader();
-            if (mySqlDataReader.Read())
-            foreach (var column in ParentTable.Columns) {
-                Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
+            using (var mySqlDataReader = mySqlCommand.ExecuteReader()) {
+                if (mySqlDataReader.Read())
+                foreach (var column in ParentTable.Columns) {
+                    Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
+                }
+                mySqlDataReader.Close();
             }
-            mySqlDataReader.Close();
             // The primary key is the first field whose flags include PrimaryKey; if no column
             // carries the flag, PrimaryKey keeps its earlier value.
             foreach (var field in Fields) {
@@ -60,9 +61,7 @@ namespace TorreRel.Databases.MySQL {
             // The WHERE clause names the column from ParentTable.PrimaryKey but takes its value
             // from the field's own record, so both must describe the same key.
             mySqlCommand.CommandText = "UPDATE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` SET `" + InputValidator.RemoveUnsafeCharacters(field.Column.Name, new char[] { '`' }) + "`=@value WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, new char[] { '`' }) + "`=@primaryKey";
-            // The value written comes from the field itself; newValue is not passed to the
-            // command.
-            mySqlCommand.Parameters.AddWithValue("@value", field.ConvertTo());
+            mySqlCommand.Parameters.AddWithValue("@value", Converters.ConvertTo(field.Column, newValue));
             mySqlCommand.Parameters.AddWithValue("@primaryKey", field.ParentRecord.PrimaryKey.ConvertTo());
             // Returns false when no row matched, for example when the key value no longer exists.
             return mySqlCommand.ExecuteNonQuery() > 0;
@@ -73,15 +72,16 @@ namespace TorreRel.Databases.MySQL {
             mySqlCommand.CommandType = System.Data.CommandType.Text;
             mySqlCommand.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.ParentDatabase.Name, new char[] { '`' }) + "`.`" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, new char[] { '`' }) + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.Column.Name, new char[] { '`' }) + "` = @primaryKey";
             mySqlCommand.Parameters.AddWithValue("@primaryKey", PrimaryKey.ConvertTo());
-            var mySqlDataReader = mySqlCommand.ExecuteReader();
-            mySqlDataReader.Read();
-            // Fields is cleared only after ExecuteReader returns, so a failing query leaves the
-            // old fields in place.
-            Fields.Clear();
-            foreach (var column in ParentTable.Columns) {
-                Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
+            using (var mySqlDataReader = mySqlCommand.ExecuteReader()) {
+                mySqlDataReader.Read();
+                // Fields is cleared only after ExecuteReader returns, so a failing query leaves the
+                // old fields in place.
+                Fields.Clear();
+                foreach (var column in ParentTable.Columns) {
+                    Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
+                }
+                mySqlDataReader.Close();
             }
-            mySqlDataReader.Close();
             foreach (var field in Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
                     PrimaryKey = field;

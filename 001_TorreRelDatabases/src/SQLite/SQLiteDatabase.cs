@@ -250,17 +250,20 @@ namespace TorreRel.Databases.SQLite
 					if (this[name] != null)
 					{
 						// Suffixes _0 through _99 are tried in order and the first free one is
-						// used; if all 100 are taken, the command text stays unset.
+						// used; if all 100 are taken, nothing is created.
 						for (int i = 0; i <= 99; i++)
 						{
 							if (this[name + "_" + i] == null)
 							{
 								// Break stops the search at the first free suffix, so at most one
 								// table is created.
-								cmd.CommandText = "CREATE TABLE `" + InputValidator.RemoveUnsafeCharacters(name + "_" + i, '`') + "`(" + columnDefinition + ")";
+								name = name + "_" + i;
+								cmd.CommandText = "CREATE TABLE `" + InputValidator.RemoveUnsafeCharacters(name, '`') + "`(" + columnDefinition + ")";
 								break;
 							}
 						}
+						if (string.IsNullOrEmpty(cmd.CommandText))
+							return false;
 					}
 					else
 					{
@@ -276,8 +279,7 @@ namespace TorreRel.Databases.SQLite
 					if (err != "not an error")
 						return false;
 
-					// The event is raised with the requested name, not with any numbered name that
-					// was actually used.
+					// The event is raised with the name actually used.
 					OnTableCreated(new SQLiteTable(this, name));
 					return true;
 				}

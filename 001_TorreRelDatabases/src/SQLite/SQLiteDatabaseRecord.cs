@@ -33,13 +33,14 @@ namespace TorreRel.Databases.SQLite {
             command.Connection = ParentTable.ParentDatabase.Connection as SqliteConnection;
             command.CommandType = System.Data.CommandType.Text;
             command.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, '`') + "` IS '" + InputValidator.RemoveUnsafeCharacters(primaryKey, '\'') + "'";
-            var dr = command.ExecuteReader();
-            if (dr.Read())
-            foreach (DatabaseColumnBase column in ParentTable.Columns) {
-                Fields.Add(new SQLiteDatabaseField(this, column, dr));
-            }
+            using (var dr = command.ExecuteReader()) {
+                if (dr.Read())
+                foreach (DatabaseColumnBase column in ParentTable.Columns) {
+                    Fields.Add(new SQLiteDatabaseField(this, column, dr));
+                }
 
-            dr.Close();
+                dr.Close();
+            }
             foreach (DatabaseFieldBase field in Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
                     PrimaryKey = field;
@@ -72,14 +73,15 @@ namespace TorreRel.Databases.SQLite {
             command.Connection = ParentTable.ParentDatabase.Connection as SqliteConnection;
             command.CommandType = System.Data.CommandType.Text;
             command.CommandText = "SELECT * FROM `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` WHERE `" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.Column.Name, '`') + "` IS '" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.ConvertTo(), '\'') + "'";
-            var dr = command.ExecuteReader();
-            dr.Read();
-            this.Fields.Clear();
-            foreach (DatabaseColumnBase column in ParentTable.Columns) {
-                Fields.Add(new SQLiteDatabaseField(this, column, dr));
-            }
+            using (var dr = command.ExecuteReader()) {
+                dr.Read();
+                this.Fields.Clear();
+                foreach (DatabaseColumnBase column in ParentTable.Columns) {
+                    Fields.Add(new SQLiteDatabaseField(this, column, dr));
+                }
 
-            dr.Close();
+                dr.Close();
+            }
             foreach (DatabaseFieldBase field in this.Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
                     PrimaryKey = field;
@@ -101,7 +103,7 @@ namespace TorreRel.Databases.SQLite {
             SqliteCommand command = new SqliteCommand();
             command.CommandType = System.Data.CommandType.Text;
             command.Connection = connection;
-            command.CommandText = "UPDATE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` SET `" + InputValidator.RemoveUnsafeCharacters(field.Column.Name, '`') + "`='" + InputValidator.RemoveUnsafeCharacters(field.ConvertTo(), '\'') + "' WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, '`') + "`='" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.ConvertTo(), '\'') + "'";
+            command.CommandText = "UPDATE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.Name, '`') + "` SET `" + InputValidator.RemoveUnsafeCharacters(field.Column.Name, '`') + "`='" + InputValidator.RemoveUnsafeCharacters(Converters.ConvertTo(field.Column, newValue), '\'') + "' WHERE `" + InputValidator.RemoveUnsafeCharacters(ParentTable.PrimaryKey.Name, '`') + "`='" + InputValidator.RemoveUnsafeCharacters(PrimaryKey.ConvertTo(), '\'') + "'";
             return command.ExecuteNonQuery() > 0;
         }
     }
