@@ -37,6 +37,7 @@ namespace TorreRel.Tests.Core
         [Theory]
         [InlineData("#F80 10%", 255, 0xF0, 0x80, 0x00, 10F, GradientStop.PositionType.Percentage)]
         [InlineData("#102030 5px", 255, 0x10, 0x20, 0x30, 5F, GradientStop.PositionType.Absolute)]
+        [InlineData("#20F8 12.5%", 0x80, 0x20, 0x00, 0xF0, 12.5F, GradientStop.PositionType.Percentage)]
         [InlineData("#10203040 -5px", 0x40, 0x10, 0x20, 0x30, -5F, GradientStop.PositionType.Absolute)]
         [InlineData("rgb(1, 2, 3) 20%", 255, 1, 2, 3, 20F, GradientStop.PositionType.Percentage)]
         [InlineData("rgb(1, 2, 3, 4) 20.5%", 4, 1, 2, 3, 20.5F, GradientStop.PositionType.Percentage)]
@@ -63,12 +64,26 @@ namespace TorreRel.Tests.Core
             Assert.Equal("#F00 50%", new GradientStop(Color.FromArgb(0xF0, 0, 0), GradientStop.PositionType.Percentage, 50F).ToString("x"));
             Assert.Equal("Red 0%", (string)new GradientStop(Color.Red));
             Assert.Throws<InvalidOperationException>(() => stop.ToString("HSL"));
+
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try {
+                GradientStop half = new GradientStop(Color.FromArgb(0x80, 0x20, 0, 0xF0), GradientStop.PositionType.Percentage, 12.5F);
+                Assert.Equal("#20F8 12.5%", half.ToString());
+                Assert.Equal("#20F8 12.5%", new GradientStopEditor().ConvertTo(half, typeof(string)));
+                Assert.Equal("rgb(32, 0, 240, 128) 12.5%", half.ToString("RGB"));
+                Assert.Equal(12.5F, ((GradientStop)"red 12.5%").Offset);
+                Assert.Equal(12.5F, ((GradientStop)new GradientStopEditor().ConvertFrom("red 12.5%")).Offset);
+            } finally {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
         [InlineData(GradientStop.PositionType.Absolute, 50F, 50F)]
         [InlineData(GradientStop.PositionType.Absolute, 300F, 200F)]
         [InlineData(GradientStop.PositionType.Absolute, -50F, 150F)]
+        [InlineData(GradientStop.PositionType.Absolute, -300F, 0F)]
         [InlineData(GradientStop.PositionType.Percentage, 25F, 50F)]
         [InlineData(GradientStop.PositionType.Percentage, -25F, 150F)]
         [InlineData(GradientStop.PositionType.Percentage, 150F, 200F)]
@@ -85,6 +100,11 @@ namespace TorreRel.Tests.Core
             Assert.True(b.GetPixel(5, 1).B > 200 && b.GetPixel(5, 1).R < 50);
             Assert.True(b.GetPixel(5, 98).R > 200 && b.GetPixel(5, 98).B < 50);
             Assert.Same(b, vertical.RenderGradient(new Rectangle(0, 0, 10, 100)));
+            vertical.Stops[0].Colour = Color.Lime;
+            Assert.True(vertical.RenderGradient(new Rectangle(0, 0, 10, 100)).GetPixel(5, 98).G > 200);
+
+            Bitmap upwards = Gradient.FromString("linear-gradient(Bottom, Top, #F00 0%, #00F 100%)").RenderGradient(new Rectangle(0, 0, 10, 100));
+            Assert.True(upwards.GetPixel(5, 98).R > 200 && upwards.GetPixel(5, 1).B > 200);
 
             Gradient horizontal = "linear-gradient(Left, Right, #F00 0%, #00F 100%)";
             Bitmap h = horizontal.RenderGradient(new Rectangle(0, 0, 100, 10));
@@ -94,6 +114,7 @@ namespace TorreRel.Tests.Core
             Bitmap stretched = horizontal.RenderGradient(new Rectangle(0, 0, 50, 20));
             Assert.Equal(new Size(50, 20), stretched.Size);
             Assert.True(stretched.GetPixel(1, 10).R > 200 && stretched.GetPixel(48, 10).B > 200);
+            Assert.Same(stretched, horizontal.RenderGradient(new Rectangle(0, 0, 50, 20)));
 
             Assert.Equal(new Size(1, 1), new Gradient().RenderGradient(new Rectangle(0, 0, 0, 5)).Size);
 
@@ -104,11 +125,12 @@ namespace TorreRel.Tests.Core
         }
 
         [Fact]
-        public void BandsPassingTheEdgeAreSkipped()
+        public void DiagonalGradientsFillTheAreaToTheFarCorner()
         {
             Gradient g = "linear-gradient(Top Left, Bottom Right, #F00 0%, #00F 100%)";
             Bitmap b = g.RenderGradient(new Rectangle(0, 0, 10, 100));
-            Assert.Equal(0, b.GetPixel(5, 50).A);
+            Assert.True(b.GetPixel(0, 0).R > 200 && b.GetPixel(9, 99).B > 200);
+            Assert.Equal(255, b.GetPixel(5, 50).A);
         }
     }
 }

@@ -18,7 +18,9 @@ namespace TorreRel.Drawing
             RectangleF newRect = new RectangleF(0,0,rect.Width + Math.Abs(x), rect.Height + Math.Abs(y));
             GraphicsPath gp = new GraphicsPath();
             gp.AddRectangle(newRect);
-            g.DrawImage(blurRegion(gp, length, shadowColour), newRect);
+            using (Bitmap shadow = blurRegion(gp, length, shadowColour))
+                g.DrawImage(shadow, newRect);
+            gp.Dispose();
         }
 
         /// <summary>
@@ -41,8 +43,10 @@ namespace TorreRel.Drawing
         {
             UnsafeBitmap b = new UnsafeBitmap(toInt32(region.GetBounds().Width), toInt32(region.GetBounds().Height));
             Graphics g = Graphics.FromImage(b.Bitmap);
-            g.FillPath(new SolidBrush(shadowColour), region);
+            using (SolidBrush brush = new SolidBrush(shadowColour))
+                g.FillPath(brush, region);
             g.Save();
+            g.Dispose();
 
             b.LockBitmap();
 

@@ -122,6 +122,7 @@ namespace TorreRel.Drawing
 
         Size lastSize = new Size(0, 0);
         Bitmap lastRender = null;
+        string lastDeclaration = null;
 
         /// <summary>
         /// Initialises a new gradient from the specified origin to the specified target points with the provided gradient stops
@@ -187,8 +188,15 @@ namespace TorreRel.Drawing
 
                 // The angle and length depend only on Origin, Target and the area, so they are
                 // computed once before the loop.
-                double step = GetRenderAngle();
+                double step = GetRenderAngle(renderArea);
                 float length = GetRenderLength(renderArea);
+                // A gradient from Bottom to Top or from Right to Left is drawn as its opposite
+                // and mirrored, so its first stop lies at the origin's edge.
+                bool flipX = IsFlagPresent(Origin, Positions.Right) && IsFlagPresent(Target, Positions.Left);
+                bool flipY = IsFlagPresent(Origin, Positions.Bottom) && IsFlagPresent(Target, Positions.Top);
+                GraphicsState state = graphics.Save();
+                graphics.TranslateTransform(flipX ? renderArea.Width : 0, flipY ? renderArea.Height : 0);
+                graphics.ScaleTransform(flipX ? -1 : 1, flipY ? -1 : 1);
 
                 //Now renders the parts needed
                 for (int i = 0; i < stopsSorted.Count - 1; i++)
@@ -211,13 +219,11 @@ namespace TorreRel.Drawing
                         continue;
                     //Draws the point
                     LinearGradientBrush brush = new LinearGradientBrush(p1, p2, stop1.Colour, stop2.Colour);
-                    // The brush is created before these checks, so a band skipped by the next
-                    // check leaves its brush and region undisposed.
                     Region region = GetRegion(p1, p2, step, renderArea);
 
-                    //Regions extending beyond the render area are skipped
+                    //Regions extending beyond the render area are cut to it
                     if (region.GetBounds(graphics).Right > renderArea.Width || region.GetBounds(graphics).Bottom > renderArea.Height)
-                        continue;
+                        region.Intersect(new Rectangle(0, 0, renderArea.Width, renderArea.Height));
 
                     // GDI+ objects hold unmanaged handles, so the brush and region are disposed as
                     // soon as the band has been filled.
@@ -225,6 +231,7 @@ namespace TorreRel.Drawing
                     brush.Dispose();
                     region.Dispose();
                 }
+                graphics.Restore(state);
             }
         }
 
@@ -234,14 +241,13 @@ namespace TorreRel.Drawing
         /// <returns>A bitmap containing the rendered view of the current gradient</returns>
         public Bitmap RenderGradient(Rectangle renderArea)
         {
-            // The cache is keyed on size alone. Changing Origin, Target or Stops does not
-            // invalidate it, so the same bitmap is returned until the size changes.
-            if (lastSize == renderArea.Size && lastRender != null)
+            // The cache is keyed on size and declaration, so changing Origin, Target or Stops
+            // draws the gradient again.
+            if (lastSize == renderArea.Size && lastRender != null && lastDeclaration == ToString())
                 return lastRender;
-            // With ResizeRedraw off, the previous bitmap is stretched to the new size instead of
-            // being redrawn. lastSize is not updated here, so every later call with a size other
-            // than the first one stretches again.
-            if (ResizeRedraw == false && lastRender != null)
+            // With ResizeRedraw off, the previous bitmap of the same gradient is stretched to the
+            // new size instead of being redrawn.
+            if (ResizeRedraw == false && lastRender != null && lastDeclaration == ToString())
             {
                 Bitmap b = new Bitmap(renderArea.Width, renderArea.Height);
                 Graphics g = Graphics.FromImage(b);
@@ -252,6 +258,7 @@ namespace TorreRel.Drawing
                 // different size, so a caller keeping an earlier result will find it disposed.
                 lastRender.Dispose();
                 lastRender = b;
+                lastSize = renderArea.Size;
                 return b;
             }
 
@@ -268,6 +275,7 @@ namespace TorreRel.Drawing
             graphics.Dispose();
             lastRender = a;
             lastSize = renderArea.Size;
+            lastDeclaration = ToString();
             return a;
         }
 
@@ -323,11 +331,10 @@ namespace TorreRel.Drawing
 
         /// <summary>
         /// Returns the direction of travel in radians from the same flag tests, using units of 2
-        /// for edge to edge and 1 for Center to edge. Because only the ratio y/x is used, the angle
-        /// ignores the area's aspect ratio: TopLeft to BottomRight always gives atan(2/2) = 45°,
-        /// whatever the width and height.
+        /// for edge to edge and 1 for Center to edge, scaled by the area's height and width: TopLeft
+        /// to BottomRight gives atan(height/width), so the gradient ends in the far corner.
         /// </summary>
-        private double GetRenderAngle()
+        private double GetRenderAngle(Rectangle renderArea)
         {
             float y = 0;
             float x = 0;
@@ -384,7 +391,7 @@ namespace TorreRel.Drawing
                 return -(Math.PI / 2);
             }
 
-            return (double)Math.Atan(y / x);
+            return (double)Math.Atan((y * renderArea.Height) / (x * renderArea.Width));
         }
 
         private bool IsFlagPresent(Positions Option, Positions Flag)

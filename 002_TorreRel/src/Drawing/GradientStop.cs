@@ -72,7 +72,7 @@ namespace TorreRel.Drawing
             if(Positioning == PositionType.Absolute && Offset >= 0)
                 return Math.Min(Math.Max(0F, Offset), renderLength);
             if(Positioning == PositionType.Absolute && Offset < 0)
-                return Math.Min(renderLength + Offset, renderLength);
+                return Math.Max(0F, Math.Min(renderLength + Offset, renderLength));
             if(Positioning == PositionType.Percentage && Offset >= 0)
                 return Math.Min(Math.Max(0F, Offset), 100F) / 100 * renderLength;
             if(Positioning == PositionType.Percentage && Offset < 0)
@@ -102,9 +102,8 @@ namespace TorreRel.Drawing
                 else
                     output += "#" + Colour.R.ToString("X2") + Colour.G.ToString("X2") + Colour.B.ToString("X2") + Colour.A.ToString("X2") + " ";
             }
-            // The offset is formatted with the current culture, the same culture float.Parse uses
-            // when reading it back.
-            output += this.Offset;
+            // The offset is written with a dot whatever the culture, the form the parse reads.
+            output += this.Offset.ToString(System.Globalization.CultureInfo.InvariantCulture);
             output += Positioning == PositionType.Percentage ? "%" : "px";
             return output;
         }
@@ -136,7 +135,7 @@ namespace TorreRel.Drawing
                 output += "rgb(" + Colour.R + ", " + Colour.G + ", " + Colour.B + ") ";
             else
                 throw new InvalidOperationException("Unable to convert this gradient stop to the specified format");
-            output += this.Offset;
+            output += this.Offset.ToString(System.Globalization.CultureInfo.InvariantCulture);
             output += Positioning == PositionType.Percentage ? "%" : "px";
             return output;
         }
@@ -154,15 +153,20 @@ namespace TorreRel.Drawing
                 return new GradientStop(Color.Transparent);
             // Any unit other than "%" means pixels.
             PositionType offsettype = m.Groups["OffsetType"].Value == "%" ? PositionType.Percentage : PositionType.Absolute;
-            float offset = float.Parse(m.Groups["Offset"].Value);
+            float offset = float.Parse(m.Groups["Offset"].Value, System.Globalization.CultureInfo.InvariantCulture);
             Color c = Color.Transparent;
             string co = m.Groups["Colour"].Value;
-            // Three or six digits give an opaque colour. Eight digits carry alpha last and pass it
-            // as FromArgb's first argument. Other digit counts leave the colour Transparent.
+            // Three or six digits give an opaque colour. Four and eight digits carry alpha last and
+            // pass it as FromArgb's first argument. Other digit counts leave the colour Transparent.
             if(co.StartsWith("#")) {
                 // Each short-form digit gets a "0" appended, so "#2F0" reads as 0x20, 0xF0, 0x00.
                 if(co.Length == 4)
                     c = Color.FromArgb(int.Parse(co.Substring(1, 1) + "0", System.Globalization.NumberStyles.HexNumber),
+                                       int.Parse(co.Substring(2, 1) + "0", System.Globalization.NumberStyles.HexNumber),
+                                       int.Parse(co.Substring(3, 1) + "0", System.Globalization.NumberStyles.HexNumber));
+                else if(co.Length == 5)
+                    c = Color.FromArgb(int.Parse(co.Substring(4, 1) + "0", System.Globalization.NumberStyles.HexNumber),
+                                       int.Parse(co.Substring(1, 1) + "0", System.Globalization.NumberStyles.HexNumber),
                                        int.Parse(co.Substring(2, 1) + "0", System.Globalization.NumberStyles.HexNumber),
                                        int.Parse(co.Substring(3, 1) + "0", System.Globalization.NumberStyles.HexNumber));
                 else if(co.Length == 7)

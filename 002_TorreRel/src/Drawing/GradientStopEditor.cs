@@ -40,9 +40,9 @@ namespace TorreRel.Drawing
                 return new GradientStop(Color.Transparent);
 
             GradientStop.PositionType type = (m.Groups["OffsetType"].Value == "%" ? GradientStop.PositionType.Percentage : GradientStop.PositionType.Absolute);
-            // The parse uses the current culture, so where the decimal separator is a comma, a
-            // value such as "50.5" is not read as 50.5.
-            float offset = float.Parse(m.Groups["Offset"].Value);
+            // The pattern only takes a dot as the decimal separator, so the offset is read with the
+            // invariant culture.
+            float offset = float.Parse(m.Groups["Offset"].Value, CultureInfo.InvariantCulture);
             Color col = Color.Transparent;
 
             //Now we need to compile the color instance
@@ -53,8 +53,13 @@ namespace TorreRel.Drawing
                 {
                     // Each short digit is padded with a trailing 0, so "#F80" becomes 0xF0, 0x80,
                     // 0x00. ConvertTo writes value / 16, so this round trip keeps the value. Hex
-                    // lengths of 5, 6 or 8 digits leave the colour transparent.
+                    // lengths of 5 or 7 digits leave the colour transparent.
                     col = Color.FromArgb(int.Parse(colValue.Substring(1, 1) + "0", NumberStyles.HexNumber), int.Parse(colValue.Substring(2, 1) + "0", NumberStyles.HexNumber), int.Parse(colValue.Substring(3, 1) + "0", NumberStyles.HexNumber));
+                }
+                else if (colValue.Length == 5)
+                {
+                    // The short form with alpha, read as RGBA like the 8-digit form.
+                    col = Color.FromArgb(int.Parse(colValue.Substring(4, 1) + "0", NumberStyles.HexNumber), int.Parse(colValue.Substring(1, 1) + "0", NumberStyles.HexNumber), int.Parse(colValue.Substring(2, 1) + "0", NumberStyles.HexNumber), int.Parse(colValue.Substring(3, 1) + "0", NumberStyles.HexNumber));
                 }
                 else if (colValue.Length == 7)
                 {
@@ -100,8 +105,7 @@ namespace TorreRel.Drawing
 
                 // The shortest form that loses nothing is chosen: a name, then three digits when
                 // each component is a multiple of 16 and it is opaque, then four, then six, and
-                // eight otherwise. ConvertFrom has no four-digit case, so a #RGBA result reads
-                // back as transparent.
+                // eight otherwise.
                 if (gs.Colour.IsNamedColor)
                     colour += gs.Colour.Name + " ";
                 else if (gs.Colour.R % 16 == 0 && gs.Colour.G % 16 == 0 && gs.Colour.B % 16 == 0 && gs.Colour.A == 255)
@@ -116,9 +120,8 @@ namespace TorreRel.Drawing
                      (gs.Colour.B < 16 ? "0" : "") +
                      gs.Colour.B.ToString("X") + (gs.Colour.A < 16 ? "0" : "") + gs.Colour.A.ToString("X") + " ";
 
-                // The offset is written with the current culture, matching the culture-dependent
-                // parse above.
-                colour += gs.Offset;
+                // The offset is written with the invariant culture, matching the parse above.
+                colour += gs.Offset.ToString(CultureInfo.InvariantCulture);
 
                 colour += gs.Positioning == GradientStop.PositionType.Percentage ? "%" : "px";
                 return colour;

@@ -43,12 +43,12 @@ namespace TorreRel.Fonts
                 stream.Read(buffer, 0, buffer.Length);
                 stream.Close();
                 // The font bytes are copied into unmanaged memory because AddMemoryFont takes a
-                // pointer and a length.
+                // pointer and a length. The collection reads the font from that memory whenever
+                // text is drawn, so it stays allocated for the life of the process.
                 var fontPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(buffer.Length);
 
                 System.Runtime.InteropServices.Marshal.Copy(buffer, 0, fontPtr, buffer.Length);
                 Fonts.AddMemoryFont(fontPtr, buffer.Length);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fontPtr);
             }
         }
 
