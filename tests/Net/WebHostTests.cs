@@ -89,6 +89,8 @@ namespace TorreRel.Tests.Net
             foreach(string line in lines.Skip(1))
                 reply.Headers.Add(line.Substring(0, line.IndexOf(':')), line.Substring(line.IndexOf(':') + 1).Trim());
             string rest = text.Substring(split + 4);
+            if(reply.Headers["Content-Length"] == "0")
+                return reply;
             Assert.Equal("chunked", reply.Headers["Transfer-Encoding"]);
             while(true) {
                 int lineEnd = rest.IndexOf("\r\n");
@@ -134,14 +136,14 @@ namespace TorreRel.Tests.Net
             Assert.Equal(200, guide.Status);
             Assert.Equal("guide", guide.Body);
             Assert.Equal("text/plain", guide.Headers["Content-Type"]);
-            Assert.Equal("filename=guide.txt", guide.Headers["Content-disposition"]);
+            Assert.Equal("attachment;filename=guide.txt", guide.Headers["Content-disposition"]);
             Assert.Equal("<p>index</p>", Get("/index.html").Body);
             Assert.Equal("<p>index</p>", Get("/index.html").Body);
             Assert.Equal("Agent/2.0", Get("/agent", "User-Agent: Agent/2.0\r\n").Body);
             Assert.Equal("none", Get("/agent").Body);
             host.CaseSensitivePaths = true;
             Assert.Equal("guide", Get("/docs/Guide.txt").Body);
-            Assert.Null(Get("/docs/guide.TXT"));
+            Assert.Equal(404, Get("/docs/guide.TXT").Status);
         }
 
         [Fact]
@@ -170,6 +172,16 @@ namespace TorreRel.Tests.Net
             Reply redirect = Get("/old");
             Assert.Equal(301, redirect.Status);
             Assert.Equal("/index.html", redirect.Headers["Location"]);
+
+            bool failed = false;
+            host.ResponseFailed += r => failed = true;
+            host.Pages.Add(new WebContentDynamic("/gone", r => { r.Client.ClientStream.Close(); return new DynamicContent { ContentStream = new MemoryStream(file) }; }));
+            Assert.Null(Get("/gone"));
+            Assert.True(SpinWait.SpinUntil(() => failed, 5000));
+
+            MemoryStream written = new MemoryStream();
+            written.Write(file, 0, 10);
+            Assert.Equal(file.Take(10), new WebPacket(null, written).Data);
         }
 
         [Fact]
@@ -191,6 +203,8 @@ namespace TorreRel.Tests.Net
             Assert.Equal("|||True|ann", Get("/echo", "Credentials: " + md5.HeaderValue + "\r\n").Body);
             Assert.Equal("|||True|bob", Get("/echo", "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("bob:pw2")) + "\r\n").Body);
             Assert.Equal("<p>index</p>", Get("/index.html", "Credentials: " + md5.HeaderValue + "\r\n").Body);
+            host.Pages["/index.html"].Users = null;
+            Assert.Equal("<p>index</p>", Get("/index.html", "Credentials: " + md5.HeaderValue + "\r\n").Body);
         }
 
         [Fact]
@@ -200,6 +214,8 @@ namespace TorreRel.Tests.Net
             string form = "POST /echo?q=1 HTTP/1.1\r\nHost: x\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: 17\r\n";
             Assert.Equal("q=1&a=1&b=two words|a&b||True|", Request(form + "\r\na=1&b=two+words").Body);
             Assert.Equal("||raw bytes|True|", Request("POST /echo HTTP/1.1\r\nContent-Type: application/octet-stream\r\n\r\nraw bytes").Body);
+            Assert.Equal(404, Request("POST /missing HTTP/1.1\r\nContent-Type: application/octet-stream\r\n\r\nraw bytes").Status);
+            Assert.Equal(417, Request(form + "Expect: later\r\n\r\n").Status);
 
             Assert.Equal("q=1&a=1&b=two words|a&b||True|", AfterContinue(form, "a=1&b=two+words").Body);
             // Raw data sent after 100 Continue is kept as the request's data.
@@ -272,7 +288,7 @@ namespace TorreRel.Tests.Net
             Assert.Equal(new[] { "connected", "received", "request /", "sent", "sent", "sent", "response 200", "disconnected" }, events);
 
             events.Clear();
-            Assert.Null(Request("GET /missing HTTP/1.1\r\n\r\n", tls));
+            Assert.Equal(404, Request("GET /missing HTTP/1.1\r\n\r\n", tls).Status);
             Assert.Null(Request("HELLO\r\n\r\n", tls));
             Assert.Contains("invalid /missing", events);
             Assert.Contains("malformed HELLO\r\n\r\n", events);

@@ -22,25 +22,26 @@ namespace TorreRel.Net.CrashReporting
 			{
 				Exception ex = e.ExceptionObject as Exception;
 				if (!Directory.Exists(CrashLogFolder)) { Directory.CreateDirectory(CrashLogFolder); }
-				StreamWriter sw = new StreamWriter(Path.Combine(
+				using (StreamWriter sw = new StreamWriter(Path.Combine(
 					CrashLogFolder,
-					"Crash - " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt"));
-
-				sw.WriteLine(ApplicationName + " Application Crash");
-				sw.WriteLine("OS: " + Environment.OSVersion.VersionString);
-				sw.WriteLine("64-Bit: " + (IntPtr.Size == 8 ? "Yes" : "No"));
-				sw.WriteLine(".NET Version: " + Environment.Version.ToString());
-				sw.WriteLine("Command Line: " + Environment.CommandLine);
-				sw.WriteLine();
-				sw.WriteLine("Exception Message");
-				sw.WriteLine(ex.Message);
-				sw.WriteLine();
-				sw.WriteLine("Exception Target Site");
-				sw.WriteLine(ex.TargetSite.DeclaringType.FullName + " - " + ex.TargetSite.Name);
-				sw.WriteLine();
-				sw.WriteLine("Stack Trace");
-				sw.WriteLine(ex.StackTrace);
-				sw.Close();
+					"Crash - " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt")))
+				{
+					sw.WriteLine(ApplicationName + " Application Crash");
+					sw.WriteLine("OS: " + Environment.OSVersion.VersionString);
+					sw.WriteLine("64-Bit: " + (IntPtr.Size == 8 ? "Yes" : "No"));
+					sw.WriteLine(".NET Version: " + Environment.Version.ToString());
+					sw.WriteLine("Command Line: " + Environment.CommandLine);
+					sw.WriteLine();
+					sw.WriteLine("Exception Message");
+					sw.WriteLine(ex.Message);
+					sw.WriteLine();
+					sw.WriteLine("Exception Target Site");
+					sw.WriteLine(ex.TargetSite.DeclaringType.FullName + " - " + ex.TargetSite.Name);
+					sw.WriteLine();
+					sw.WriteLine("Stack Trace");
+					sw.WriteLine(ex.StackTrace);
+					sw.Close();
+				}
 			}
 
 			TorreRel.Windows.Win7API.Dialogs.TaskDialog crashReportDialog = null;

@@ -88,9 +88,9 @@ namespace TorreRel.Net.Web
 			{
 				ClientSocket = client;
 				ClientStream = null;
-				ClientEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
 				ClientID = clientID;
 				ReadBuffer = null;
+				ClientEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
 			}
 			catch { }
 		}
@@ -106,9 +106,9 @@ namespace TorreRel.Net.Web
 			{
 				ClientSocket = client;
 				ClientStream = stream;
-				ClientEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
 				ClientID = clientID;
 				ReadBuffer = new Byte[AsyncBufferSize];
+				ClientEndPoint = client.Client.RemoteEndPoint as IPEndPoint;
 			}
 			catch { }
 		}

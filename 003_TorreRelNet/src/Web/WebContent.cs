@@ -14,10 +14,10 @@ namespace TorreRel.Net.Web
         public Stream DataStream { get; set; }
         public byte[] Data { 
             get {
-                // Reads from the stream's current position into a buffer sized to the full length,
-                // so a second read after the stream has been consumed yields unread zero bytes.
+                // Reads the whole stream from its start, so every read gives the full content.
                 byte[] o = new byte[DataStream.Length];
-                DataStream.Read(o,0,o.Length);
+                DataStream.Seek(0, SeekOrigin.Begin);
+                WebPacket.ReadAll(DataStream, o);
             return o;
             } 
         }
@@ -31,15 +31,17 @@ namespace TorreRel.Net.Web
         public string MimeType { get; set; }
         /// <summary>
         /// Looks up the extension's "Content Type" value under HKEY_CLASSES_ROOT, falling back to
-        /// "application/octetstream" when the key or value is absent.
+        /// "application/octet-stream" when the key or value is absent.
         /// </summary>
         static string GetMimeType(string Filename)
         {
-            string mime = "application/octetstream";
+            string mime = "application/octet-stream";
             string ext = System.IO.Path.GetExtension(Filename).ToLower();
             Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext);
             if (rk != null && rk.GetValue("Content Type") != null)
                 mime = rk.GetValue("Content Type").ToString();
+            if (rk != null)
+                rk.Close();
             return mime;
         }
         /// <summary>
@@ -77,10 +79,10 @@ namespace TorreRel.Net.Web
                     for (int i = 0; i < headerOptions.Length; i++)
                         headerValues.Add(headerOptions[i][0], headerOptions[i][1]);
                 // A caller-supplied Content-disposition header takes precedence; otherwise
-                // attachments get "filename=" plus the file name.
+                // attachments get "attachment;filename=" plus the file name.
                 if (!headerValues.ContainsKey("Content-disposition"))
                     if (downloadAsAttachment)
-                        headerValues.Add("Content-disposition", "filename=" + fileName);
+                        headerValues.Add("Content-disposition", "attachment;filename=" + fileName);
                 return new WebResponse(DataStream, MimeType, HTTPHeaderCode.OK, request, headerValues);
             });
         }

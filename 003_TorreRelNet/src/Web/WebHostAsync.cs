@@ -108,23 +108,33 @@ namespace TorreRel.Net.Web
             if (HostListener == null || !Listening || result.AsyncState != HostListener.Server)
                 return;
 
-            TcpClient connectedClient = HostListener.EndAcceptTcpClient(result);
-            Stream clientStream;
+            try
+            {
+                TcpClient connectedClient = HostListener.EndAcceptTcpClient(result);
+                Stream clientStream;
 
-            if(EncryptedConnections)
-                clientStream = new SslStream(connectedClient.GetStream());
-            else
-                clientStream = connectedClient.GetStream();
+                if(EncryptedConnections)
+                    clientStream = new SslStream(connectedClient.GetStream());
+                else
+                    clientStream = connectedClient.GetStream();
 
-            WebClient client = new WebClient(Guid.NewGuid(), connectedClient, clientStream);
-            OnClientConnected(client);
+                WebClient client = new WebClient(Guid.NewGuid(), connectedClient, clientStream);
+                OnClientConnected(client);
             
-            // TLS connections must finish the handshake before anything is read, so the first read
-            // is started from OnServerAuthenticated instead of here.
-            if (EncryptedConnections)
-                (clientStream as SslStream).BeginAuthenticateAsServer(ServerCertificate, RequireClientCertificate, EncryptionProtocol, false, OnServerAuthenticated, client);
-            else
-                clientStream.BeginRead(client.ReadBuffer, 0, client.ReadBuffer.Length, OnClientReadReady, client);
+                // TLS connections must finish the handshake before anything is read, so the first read
+                // is started from OnServerAuthenticated instead of here.
+                if (EncryptedConnections)
+                    (clientStream as SslStream).BeginAuthenticateAsServer(ServerCertificate, RequireClientCertificate, EncryptionProtocol, false, OnServerAuthenticated, client);
+                else
+                    clientStream.BeginRead(client.ReadBuffer, 0, client.ReadBuffer.Length, OnClientReadReady, client);
+            }
+            catch
+            {
+                // A failed accept loses only that client; once Stop has closed the listener, no
+                // further accept is started.
+                if (!Listening)
+                    return;
+            }
 
             // Now we start listening for the next client
             HostListener.BeginAcceptTcpClient(OnClientConnecting, HostListener.Server);
@@ -219,8 +229,12 @@ namespace TorreRel.Net.Web
             else
                 requestedPage = Pages[requestUrl.Path, CaseSensitivePaths];
 
+            // An unknown path is answered by a page without content, which gives 404.
             if (requestedPage == null)
+            {
                 OnInvalidPathRequested(requestUrl);
+                requestedPage = new WebContentDynamic(requestUrl.Path, r => null);
+            }
 
             WebRequest webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), GetHTTPProperties(request), GetQueryParameters(requestUrl), new WebPropertyList(), client);
             client.LastRequest = webRequest;
@@ -238,9 +252,8 @@ namespace TorreRel.Net.Web
             if (response.HeaderCode.KeepAlive)
                 return true; // We don't dissconnect the client. We don't care about other properties in this case.
 
-            // The comparison is exact, so "keep-alive" in another casing does not keep the
-            // connection open.
-            if (webRequest.HTTPProperties["Connection"] != null && webRequest.HTTPProperties["Connection"] == "Keep-Alive")
+            // Header values are compared without regard to case.
+            if (webRequest.HTTPProperties["Connection"] != null && webRequest.HTTPProperties["Connection"].Equals("Keep-Alive", StringComparison.OrdinalIgnoreCase))
                 return true;
 
             // No keep-alives
@@ -257,26 +270,31 @@ namespace TorreRel.Net.Web
             else
                 requestedPage = Pages[requestUrl.Path, CaseSensitivePaths];
 
+            // An unknown path is answered by a page without content, which gives 404.
             if (requestedPage == null)
+            {
                 OnInvalidPathRequested(requestUrl);
+                requestedPage = new WebContentDynamic(requestUrl.Path, r => null);
+            }
 
             WebRequest webRequest = null;
             WebPropertyList webProperties = GetHTTPProperties(request);
 
             // Url-encoded forms with Expect: 100-continue wait for their body. Without Expect, the
-            // fields are read from the body that came with the request.
+            // fields are read from the body that came with the request; any other Expect value is
+            // answered by the page with 417.
             if (webProperties["Content-Type"] != null && webProperties["Content-Type"] == "application/x-www-form-urlencoded")
             {
                 if (webProperties["Expect"] == null)
                 {
                     webRequest = new WebRequest(this, requestedPage, requestUrl, GetRequestProtocol(request), GetHTTPVersion(request), webProperties, GetQueryParameters(requestUrl), GetContentParameters(request), client);
                 }
-                else if (webProperties["Expect"] != null && webProperties["Expect"] == "100-continue")
+                else
                 {
                     webRequest = new WebRequest(this, requestedPage, requestUrl, Protocol.POST, GetHTTPVersion(request), webProperties, GetQueryParameters(requestUrl), GetContentParameters(request), client);
                     // The form body has not arrived yet, so this request is kept in LastRequest
                     // and finished by OnDataRequest when the next read on this client arrives.
-                    client.AwaitingData = true; // This forces us to wait for another request, which will contain the data from the client
+                    client.AwaitingData = webProperties["Expect"] == "100-continue"; // This forces us to wait for another request, which will contain the data from the client
                 }
             }
             else // Everything else besides Request Parameters is a binary blob
@@ -303,7 +321,7 @@ namespace TorreRel.Net.Web
             if (response.HeaderCode.KeepAlive)
                 return true; // We don't dissconnect the client. We don't care about other properties in this case.
 
-            if (webRequest.HTTPProperties["Connection"] != null && webRequest.HTTPProperties["Connection"] == "Keep-Alive")
+            if (webRequest.HTTPProperties["Connection"] != null && webRequest.HTTPProperties["Connection"].Equals("Keep-Alive", StringComparison.OrdinalIgnoreCase))
                 return true;
 
             // No keep-alives
@@ -349,7 +367,7 @@ namespace TorreRel.Net.Web
                 if (response.HeaderCode.KeepAlive)
                     return true; // We don't dissconnect the client. We don't care about other properties in this case.
 
-                if (updated.HTTPProperties["Connection"] != null && updated.HTTPProperties["Connection"] == "Keep-Alive")
+                if (updated.HTTPProperties["Connection"] != null && updated.HTTPProperties["Connection"].Equals("Keep-Alive", StringComparison.OrdinalIgnoreCase))
                     return true;
 
                 // No keep-alives

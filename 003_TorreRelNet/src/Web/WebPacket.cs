@@ -17,10 +17,11 @@ namespace TorreRel.Net.Web
         {
             Parent = response;
             Encoder = encoding;
-            // Reads from the stream's current position; encoding is applied after reading, so
+            // Reads the whole stream from its start; encoding is applied after reading, so
             // Length reflects encoded bytes.
             Data = new byte[data.Length];
-            data.Read(Data, 0, Data.Length);
+            data.Seek(0, SeekOrigin.Begin);
+            ReadAll(data, Data);
             if (Encoder != null)
                 Data = Encoder.Encode(Data);
         }
@@ -45,7 +46,7 @@ namespace TorreRel.Net.Web
             IsChunked = chunked;
             Data = new byte[length];
             data.Seek(startIndex, SeekOrigin.Begin);
-            data.Read(Data, 0, Data.Length);
+            ReadAll(data, Data);
             if (Encoder != null)
                 Data = Encoder.Encode(Data);
         }
@@ -57,9 +58,24 @@ namespace TorreRel.Net.Web
             IsChunked = chunked;
             Data = new byte[length];
             data.Seek(startIndex, SeekOrigin.Begin);
-            data.Read(Data, 0, Data.Length);
+            ReadAll(data, Data);
             if (Encoder != null)
                 Data = Encoder.Encode(Data);
+        }
+
+        /// <summary>
+        /// Fills the buffer, reading again while the stream returns fewer bytes than asked for.
+        /// </summary>
+        internal static void ReadAll(Stream data, byte[] buffer)
+        {
+            int read = 0;
+            while (read < buffer.Length)
+            {
+                int count = data.Read(buffer, read, buffer.Length - read);
+                if (count == 0)
+                    break;
+                read += count;
+            }
         }
 
         public bool IsChunked { get; private set; }

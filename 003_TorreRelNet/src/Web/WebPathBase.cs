@@ -182,7 +182,7 @@ namespace TorreRel.Net.Web
                 return false;
             // Basic credentials created from the header only pass if the lists' Contains treats
             // them as equal to a listed user.
-            if (Users.Contains(creds))
+            if (Users != null && Users.Contains(creds))
                 return true;
             if (request.HostListener.Users.Contains(creds))
                 return true;
@@ -196,13 +196,14 @@ namespace TorreRel.Net.Web
         protected virtual ILoginCredentials GetCredentials(WebRequest request)
         {
             //if any user credentials are accurate, we validate
-            foreach (var user in Users)
-                if (request.HTTPProperties[user.FieldName] != null && user.IsValid(request.HTTPProperties[user.FieldName]))
-                {
-                    string value = request.HTTPProperties[user.FieldName].Trim();
-                    if (user.HeaderValue == value)
-                        return user;
-                }
+            if (Users != null)
+                foreach (var user in Users)
+                    if (request.HTTPProperties[user.FieldName] != null && user.IsValid(request.HTTPProperties[user.FieldName]))
+                    {
+                        string value = request.HTTPProperties[user.FieldName].Trim();
+                        if (user.HeaderValue == value)
+                            return user;
+                    }
 
             foreach (var user in request.HostListener.Users)
                 if (request.HTTPProperties[user.FieldName] != null && user.IsValid(request.HTTPProperties[user.FieldName]))
@@ -252,7 +253,8 @@ namespace TorreRel.Net.Web
                     try
                     {
                         //Try to send the packet 3 times
-                        sendPacket(netStream, packet);
+                        if (!sendPacket(netStream, packet))
+                            throw new IOException("The packet could not be sent");
                         break;
                     }
                     catch

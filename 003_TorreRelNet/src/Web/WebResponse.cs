@@ -100,7 +100,7 @@ namespace TorreRel.Net.Web
             StringBuilder text = new StringBuilder();
             text.Append("HTTP/1.1 ").Append(HeaderCode.Code).Append(' ').Append(HeaderCode.Description).Append("\r\n");
             if (!HeaderCode.KeepAlive)
-                headers["Connection"] = Request != null && Request.HTTPProperties["Connection"] == "Keep-Alive" ? "Keep-Alive" : "close";
+                headers["Connection"] = Request != null && "Keep-Alive".Equals(Request.HTTPProperties["Connection"], StringComparison.OrdinalIgnoreCase) ? "Keep-Alive" : "close";
             foreach (KeyValuePair<string, string> header in headers)
                 text.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
             return new WebPacket(this, Encoding.UTF8.GetBytes(text.ToString()));
