@@ -111,7 +111,7 @@ namespace TorreRel.Tests.UpdateLists
             Assert.Contains("Backed Up File: " + Path.Combine(app, "plugins", "a.dll"), log);
             Assert.False(File.Exists(Path.Combine(app, "Update Log.txt")));
 
-            create(" stage 2").ProcessCommandLine(self + " update=[2];1.0;2.0");
+            create(" stage 2").ProcessCommandLine("\"" + self + "\" update=[2];1.0;2.0");
             Assert.Equal("completed 1.0 2.0", events.Last());
         }
 

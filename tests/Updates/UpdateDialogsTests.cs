@@ -175,6 +175,15 @@ namespace TorreRel.Tests.UpdateLists
             AssertInside(failed);
             Click(failed, "OK");
             AssertAllClosed();
+
+            // A later check asks again instead of taking the earlier answer.
+            events.Clear();
+            Updates.GetUpdates(false);
+            Form again = WaitForDialog("Caption available");
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "available 2.0" }, events);
+            Click(again, "Cancel");
+            AssertAllClosed();
         }
 
         [Fact]

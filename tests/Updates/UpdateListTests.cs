@@ -176,14 +176,19 @@ namespace TorreRel.Tests.UpdateLists
             Assert.Null(Download(update, "_new"));
             Assert.Equal(1, server.RequestsFor("files/app.exe"));
             Assert.Equal(1, server.RequestsFor("files/lib.dll"));
+
+            File.WriteAllText(Path.Combine(target, "bin", "x86", "lib_new.dll"), "old library");
+            File.WriteAllText(Path.Combine(target, "lib", "lib_new.dll"), "old library");
+            Assert.Null(Download(update, "_new"));
+            Assert.Equal("new library", File.ReadAllText(Path.Combine(target, "lib", "lib_new.dll")));
         }
 
         [Fact]
         public void LocalCopiesAreUsedAndBadDownloadsFail()
         {
             string copies = Path.Combine(target, "copies");
-            Directory.CreateDirectory(copies);
-            File.WriteAllText(Path.Combine(copies, "local.dat"), "local data");
+            Directory.CreateDirectory(Path.Combine(copies, "out"));
+            File.WriteAllText(Path.Combine(copies, "out", "local.dat"), "local data");
             Updates.FileLocations = new System.Collections.Generic.List<string> { copies };
             Update local = Updates.ProcessXML(List(UpdateElement("2.0", ServerElement() + DownloadElement("local.dat", Md5("local data"), "out")))).LatestVersion;
             Assert.Null(Download(local, ""));

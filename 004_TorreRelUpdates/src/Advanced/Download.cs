@@ -26,7 +26,7 @@ namespace TorreRel.Updates.Advanced
         public int Size { get; private set; }
         public OS OperatingSystem { get; internal set; }
         public Platform Platform { get; internal set; }
-        public Version OSVersion { get; private set; }
+        public Version OSVersion { get; internal set; }
         #endregion
 
         #region Private Fields

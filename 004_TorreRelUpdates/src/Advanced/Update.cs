@@ -114,7 +114,9 @@ namespace TorreRel.Updates.Advanced
                                 IPAddress ip = Dns.GetHostAddresses(getServerAddress(server.Address))[0];
                                 if (ip != null)
                                 {
-                                    PingReply pr = new Ping().Send(ip, Updates.PingTimeouts[i % Updates.PingTimeouts.Length]);
+                                    Ping ping = new Ping();
+                                    PingReply pr = ping.Send(ip, Updates.PingTimeouts[i % Updates.PingTimeouts.Length]);
+                                    ping.Dispose();
                                     int rtt = pr.Status == IPStatus.Success ? (int)pr.RoundtripTime : int.MaxValue;
                                     if (rtt < bestRTT)
                                     {
@@ -190,6 +192,8 @@ namespace TorreRel.Updates.Advanced
                     d.Platform = SupportedPlatform;
                 if (d.OperatingSystem == OS.Inherit)
                     d.OperatingSystem = SupportedOS;
+                if (d.OSVersion == new Version(0, 0, 0, 0))
+                    d.OSVersion = MinimumSupportedOSVersion;
             }
 
             servers = new List<Server>();

@@ -134,7 +134,8 @@ namespace TorreRel.Updates.Advanced
             {
                 string address = server;
                 address = address.Remove(0, address.IndexOf("://") + 3);
-                address = address.Remove(address.IndexOf("/"));
+                if (address.IndexOf("/") != -1)
+                    address = address.Remove(address.IndexOf("/"));
                 if (address.LastIndexOf(':') > address.LastIndexOf(']'))
                     address = address.Remove(address.LastIndexOf(':'));
                 return address;
@@ -531,13 +532,14 @@ namespace TorreRel.Updates.Advanced
 
                     foreach (string fileLocation in FileLocations)
                     {
+                        string location = fileLocation;
                         if (dl.RelativeDownloadPaths[0] != "/")
-                            System.IO.Path.Combine(fileLocation, dl.RelativeDownloadPaths[0].Replace('/', '\\'));
+                            location = System.IO.Path.Combine(fileLocation, dl.RelativeDownloadPaths[0].Replace('/', '\\'));
 
-                        if (!ShouldDownloadFile(dl, System.IO.Path.Combine(fileLocation, fileName + extension), md5sum))
+                        if (!ShouldDownloadFile(dl, System.IO.Path.Combine(location, fileName + extension), md5sum))
                             try
                             {
-                                File.Copy(System.IO.Path.Combine(fileLocation, fileName + extension), targetFile, true);
+                                File.Copy(System.IO.Path.Combine(location, fileName + extension), targetFile, true);
                                 break;
                             }
                             catch { break; }
@@ -564,9 +566,11 @@ namespace TorreRel.Updates.Advanced
                                     attempts++;
                                     continue;
                                 }
-                                FileStream fStream = new FileStream(targetFile, FileMode.Create, FileAccess.Write);
-                                fStream.Write(data, 0, data.Length);
-                                fStream.Close();
+                                using (FileStream fStream = new FileStream(targetFile, FileMode.Create, FileAccess.Write))
+                                {
+                                    fStream.Write(data, 0, data.Length);
+                                    fStream.Close();
+                                }
                                 if (dl.RelativeDownloadPaths.Count > 0)
                                     for (int i = 1; i < dl.RelativeDownloadPaths.Count; i++)
                                     {
@@ -579,7 +583,7 @@ namespace TorreRel.Updates.Advanced
                                         string extraTargetFile = CombineWithin(extraDownloadDirectory, fileName + extension);
                                         if (!System.IO.Directory.Exists(extraDownloadDirectory))
                                             System.IO.Directory.CreateDirectory(extraDownloadDirectory);
-                                        File.Copy(targetFile, extraTargetFile);
+                                        File.Copy(targetFile, extraTargetFile, true);
                                     }
                                 break;
                             }

@@ -25,6 +25,11 @@ namespace TorreRel.Updates.Automatic
             ApplicationName = AssemblyInformation.GetAssemblyTitle(System.Reflection.Assembly.GetCallingAssembly());
         }
 
+        /// <summary>
+        /// How often the files are tried while they stay locked, and the milliseconds between tries.
+        /// </summary>
+        private const int FileAttempts = 20, FileRetryDelay = 500;
+
         public string ApplicationMutex { get; set; }
         public string ApplicationName { get; set; }
         public Mutex Mutex { get; private set; }
@@ -63,30 +68,30 @@ namespace TorreRel.Updates.Automatic
             string cmdLine = commandLine;
             if (File.Exists(Environment.GetCommandLineArgs()[0]))
             {
-                // The command line starts with the executable path, which is quoted when it holds
-                // a space; the extra 2 skips those two quotes.
-                cmdLine = cmdLine.Remove(0, Environment.GetCommandLineArgs()[0].Length + (Environment.GetCommandLineArgs()[0].Contains(" ") ? 2 : 0));  //removes the executable path.
+                // The command line starts with the executable path, which may be quoted; the
+                // extra 2 skips those two quotes.
+                cmdLine = cmdLine.Remove(0, Environment.GetCommandLineArgs()[0].Length + (cmdLine.StartsWith("\"") ? 2 : 0));  //removes the executable path.
 
                 cmdLine = cmdLine.Trim();
             }
             if (cmdLine.Length == 0) //No extra commandline arguments.
             {
                 bool created;
-                // Owning the named mutex marks the running instance; when it already exists
-                // another instance is running.
-                using (Mutex mutex = new Mutex(true, ApplicationMutex, out created))
+                // Owning the named mutex marks the running instance, which keeps it in Mutex while
+                // it runs; when it already exists another instance is running.
+                Mutex mutex = new Mutex(true, ApplicationMutex, out created);
+                if (!created)
                 {
-                    if (!created)
-                    {
-                        MultipleInstances = true;
-                        if (MultipleInstancesDetected != null)
-                            MultipleInstancesDetected(this, new EventArgs());
-                        return;
-                    }
-                    MultipleInstances = false;
-                    if (NoUpdateRequired != null)
-                        NoUpdateRequired(this, new EventArgs());
+                    mutex.Dispose();
+                    MultipleInstances = true;
+                    if (MultipleInstancesDetected != null)
+                        MultipleInstancesDetected(this, new EventArgs());
+                    return;
                 }
+                Mutex = mutex;
+                MultipleInstances = false;
+                if (NoUpdateRequired != null)
+                    NoUpdateRequired(this, new EventArgs());
             }
             else if (cmdLine.StartsWith("update=[1];")) //Update command
             {
@@ -206,7 +211,17 @@ namespace TorreRel.Updates.Automatic
                                 log.WriteLine("Failed to prepare for " + file.Name + ": " + e.Message);
                             }
                         }
-                        while (!op.PerformOperations()) ;
+                        // Files may still be briefly locked, so failed operations are tried again a
+                        // few times, a moment apart.
+                        for (int attempt = 1; !op.PerformOperations(); attempt++)
+                        {
+                            if (attempt == FileAttempts)
+                            {
+                                log.WriteLine("The file operations failed " + attempt + " times");
+                                break;
+                            }
+                            Thread.Sleep(FileRetryDelay);
+                        }
                     }
                 }
                 else //use old .Net API
@@ -226,12 +241,16 @@ namespace TorreRel.Updates.Automatic
                     log.WriteLine("Begining Update");
                     #endregion
                     List<FileInfo> updated = new List<FileInfo>();
-                    // Copying repeats until every update file has been copied, because files may
-                    // still be briefly locked.
-                    while (updated.Count < updateFiles.Count)
+                    // Copying repeats, a moment apart and a few times at most, until every update file
+                    // has been copied, because files may still be briefly locked.
+                    for (int attempt = 0; updated.Count < updateFiles.Count && attempt < FileAttempts; attempt++)
                     {
+                        if (attempt > 0)
+                            Thread.Sleep(FileRetryDelay);
                         updated = FileManagement.CopyWithLog(new DirectoryInfo(Path.Combine(updatesFolder, newVersion)), new DirectoryInfo(currentAppFolder), true, updateFiles.ToArray());
                     }
+                    if (updated.Count < updateFiles.Count)
+                        log.WriteLine("Only " + updated.Count + " of " + updateFiles.Count + " files could be updated");
                     #region Logging
                     foreach (FileInfo file in updated)
                     {

@@ -23,7 +23,7 @@ namespace TorreRel.Updates.Automatic
             CheckForUpdatesAutomatically = checkAutomatically;
             ApplicationVersion = appVersion;
 
-            AuthorHyperlink = "<a href=\"" + (authorWebsite.StartsWith("http://") ? "" : "http://") + authorWebsite + "\">" + Author + "</a>";
+            AuthorHyperlink = "<a href=\"" + (authorWebsite.StartsWith("http://") || authorWebsite.StartsWith("https://") ? "" : "http://") + authorWebsite + "\">" + Author + "</a>";
             AuthorEmailHyperlink = "<a href=\"mailto:" + AuthorEmail + "\">" + AuthorEmail + "</a>";
 
             Advanced.Updates.UpdateListAvailable += UpdatesListAvailable;
@@ -76,13 +76,20 @@ namespace TorreRel.Updates.Automatic
             {
                 if (!createdNew) return;
 
-                System.Threading.Thread.CurrentThread.Name = "UpdateDialogs Runner";
+                // An answer or a closed dialog left over from an earlier run does not answer this one.
+                shouldDownload = false;
+                while (queryWait.WaitOne(0)) { }
+
+                // Pool threads are reused, and a thread's name can be set only once.
+                if (System.Threading.Thread.CurrentThread.Name == null)
+                    System.Threading.Thread.CurrentThread.Name = "UpdateDialogs Runner";
 
                 if (Available != null) Available(Advanced.Updates.LastResult.LatestVersion);
 
                 ThreadPool.QueueUserWorkItem(o =>
                 {
-                    System.Threading.Thread.CurrentThread.Name = "Updates - Show Aero Available";
+                    if (System.Threading.Thread.CurrentThread.Name == null)
+                        System.Threading.Thread.CurrentThread.Name = "Updates - Show Aero Available";
                     if (AeroDialogs)
                         AeroAvailable(Advanced.Updates.LastResult);
                     else
@@ -141,6 +148,9 @@ namespace TorreRel.Updates.Automatic
             }
             finally
             {
+                // The run's mutex is released before it is closed, so the next run can own it.
+                if (createdNew)
+                    mutex.ReleaseMutex();
                 if (mutex != null)
                     mutex.Dispose();
             }
@@ -352,6 +362,8 @@ namespace TorreRel.Updates.Automatic
                 });
                 ((TaskDialogButton)dialog.Controls["dlb"]).Click += UpdatesDownloadClicked;
                 ((TaskDialogButton)dialog.Controls["cb"]).Click += UpdatesCancelClicked;
+                // The dialog is reused by later runs, so its handler is added once.
+                dialog.Closing -= UpdatesClosing;
                 dialog.Closing += UpdatesClosing;
             }
 
