@@ -60,9 +60,8 @@ namespace XPath
                     //Split the name and value of the cookie
                     string[] cookieValue = cookie.Split(new char[] { '=' }, 2);
                     // Split with a limit of 2 keeps any '=' inside the value, so "a=b=c" gives
-                    // name "a" and value "b=c"; a cookie with no '=' yields one element and
-                    // indexing [1] throws here.
-                    web.Cookies.Add(new Cookie(cookieValue[0], cookieValue[1], "/"));
+                    // name "a" and value "b=c"; a cookie with no '=' gets an empty value.
+                    web.Cookies.Add(new Cookie(cookieValue[0], cookieValue.Length > 1 ? cookieValue[1] : "", "/"));
                 }
             }
 
@@ -88,9 +87,10 @@ namespace XPath
                 {
                     WriteLine("Please Enter your XPath Expression:");
 
-                    // ReadLine returns null at end of input; the library call then fails and the
-                    // loop keeps asking.
+                    // ReadLine returns null at end of input, which ends the session.
                     string query = Console.ReadLine();
+                    if (query == null)
+                        break;
                     // The same query is run twice, once for a single attribute and once for nodes,
                     // so an attribute query and an element query both print something useful.
                     HtmlAttribute singleAttribute = document.DocumentNode.SelectSingleAttribute(query);
