@@ -205,6 +205,8 @@ namespace TorreRel.Tests.Net
             Assert.Equal("<p>index</p>", Get("/index.html", "Credentials: " + md5.HeaderValue + "\r\n").Body);
             host.Pages["/index.html"].Users = null;
             Assert.Equal("<p>index</p>", Get("/index.html", "Credentials: " + md5.HeaderValue + "\r\n").Body);
+            host.Users = null;
+            Assert.Equal(401, Get("/echo").Status);
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace TorreRel.Net.Web
                             HTTPHeaderCode.InvalidRange, request);
                     byte[] data = new byte[length];
                     content.ContentStream.Seek(startIndex, SeekOrigin.Begin);
-                    content.ContentStream.Read(data, 0, data.Length);
+                    WebPacket.ReadAll(content.ContentStream, data);
                     var ms = new MemoryStream(data);
                     headerValues.Add("Cache-Control", "max-age");
                     // Content-Range end is inclusive: start 875, length 225, total 2000 gives

@@ -184,7 +184,7 @@ namespace TorreRel.Net.Web
             // them as equal to a listed user.
             if (Users != null && Users.Contains(creds))
                 return true;
-            if (request.HostListener.Users.Contains(creds))
+            if (request.HostListener.Users != null && request.HostListener.Users.Contains(creds))
                 return true;
             return false;
         }
@@ -205,13 +205,14 @@ namespace TorreRel.Net.Web
                             return user;
                     }
 
-            foreach (var user in request.HostListener.Users)
-                if (request.HTTPProperties[user.FieldName] != null && user.IsValid(request.HTTPProperties[user.FieldName]))
-                {
-                    string value = request.HTTPProperties[user.FieldName].Trim();
-                    if (user.HeaderValue == value)
-                        return user;
-                }
+            if (request.HostListener.Users != null)
+                foreach (var user in request.HostListener.Users)
+                    if (request.HTTPProperties[user.FieldName] != null && user.IsValid(request.HTTPProperties[user.FieldName]))
+                    {
+                        string value = request.HTTPProperties[user.FieldName].Trim();
+                        if (user.HeaderValue == value)
+                            return user;
+                    }
 
             //if Basic Credentials are enabled, we validate
             if (request.HTTPProperties["Authorization"] != null)
