@@ -31,7 +31,6 @@ namespace TorreRel.Databases.MySQL {
                 foreach (var column in ParentTable.Columns) {
                     Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
                 }
-                mySqlDataReader.Close();
             }
             // The primary key is the first field whose flags include PrimaryKey; if no column
             // carries the flag, PrimaryKey keeps its earlier value.
@@ -80,7 +79,6 @@ namespace TorreRel.Databases.MySQL {
                 foreach (var column in ParentTable.Columns) {
                     Fields.Add(new MySQLDatabaseField(this, column, mySqlDataReader));
                 }
-                mySqlDataReader.Close();
             }
             foreach (var field in Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {

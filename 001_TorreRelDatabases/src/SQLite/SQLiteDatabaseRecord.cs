@@ -38,8 +38,6 @@ namespace TorreRel.Databases.SQLite {
                 foreach (DatabaseColumnBase column in ParentTable.Columns) {
                     Fields.Add(new SQLiteDatabaseField(this, column, dr));
                 }
-
-                dr.Close();
             }
             foreach (DatabaseFieldBase field in Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
@@ -79,8 +77,6 @@ namespace TorreRel.Databases.SQLite {
                 foreach (DatabaseColumnBase column in ParentTable.Columns) {
                     Fields.Add(new SQLiteDatabaseField(this, column, dr));
                 }
-
-                dr.Close();
             }
             foreach (DatabaseFieldBase field in this.Fields) {
                 if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {

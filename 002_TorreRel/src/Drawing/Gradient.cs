@@ -243,11 +243,12 @@ namespace TorreRel.Drawing
         {
             // The cache is keyed on size and declaration, so changing Origin, Target or Stops
             // draws the gradient again.
-            if (lastSize == renderArea.Size && lastRender != null && lastDeclaration == ToString())
+            string declaration = ToString();
+            if (lastSize == renderArea.Size && lastRender != null && lastDeclaration == declaration)
                 return lastRender;
             // With ResizeRedraw off, the previous bitmap of the same gradient is stretched to the
             // new size instead of being redrawn.
-            if (ResizeRedraw == false && lastRender != null && lastDeclaration == ToString())
+            if (ResizeRedraw == false && lastRender != null && lastDeclaration == declaration)
             {
                 Bitmap b = new Bitmap(renderArea.Width, renderArea.Height);
                 Graphics g = Graphics.FromImage(b);
@@ -275,7 +276,7 @@ namespace TorreRel.Drawing
             graphics.Dispose();
             lastRender = a;
             lastSize = renderArea.Size;
-            lastDeclaration = ToString();
+            lastDeclaration = declaration;
             return a;
         }
 

@@ -40,7 +40,6 @@ namespace TorreRel.Net.CrashReporting
 					sw.WriteLine();
 					sw.WriteLine("Stack Trace");
 					sw.WriteLine(ex.StackTrace);
-					sw.Close();
 				}
 			}
 

@@ -567,10 +567,7 @@ namespace TorreRel.Updates.Advanced
                                     continue;
                                 }
                                 using (FileStream fStream = new FileStream(targetFile, FileMode.Create, FileAccess.Write))
-                                {
                                     fStream.Write(data, 0, data.Length);
-                                    fStream.Close();
-                                }
                                 if (dl.RelativeDownloadPaths.Count > 0)
                                     for (int i = 1; i < dl.RelativeDownloadPaths.Count; i++)
                                     {
