@@ -55,7 +55,7 @@ namespace TorreRel.Tests.UpdateLists
             return file;
         }
 
-        private static string WaitForFile(string file)
+        internal static string WaitForFile(string file)
         {
             for(int i = 0; i < 300 && !File.Exists(file); i++)
                 Thread.Sleep(100);

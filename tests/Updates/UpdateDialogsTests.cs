@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using TorreRel.Updates.Automatic;
@@ -53,7 +54,7 @@ namespace TorreRel.Tests.UpdateLists
             dialogs.ExitApplication += (o, e) => events.Add("exit");
             dialogs.CheckForUpdatesAutomaticallyEnabled += (o, e) => events.Add("automatic on");
             dialogs.CheckForUpdatesAutomaticallyDisabled += (o, e) => events.Add("automatic off");
-            Updates.GetUpdates(false);
+            UpdateListTests.OffTestContext(() => Updates.GetUpdates(false));
         }
 
         private static Form WaitForDialog(string caption)
@@ -146,7 +147,7 @@ namespace TorreRel.Tests.UpdateLists
             WaitForEvent("exit");
             Assert.Equal(new[] { "available 2.0", "automatic on", "downloading", "downloaded", "exit" }, events);
             Assert.Equal("new library", File.ReadAllText(Path.Combine(temp, "2.0", "lib.dll")));
-            string args = File.ReadAllText(Path.Combine(temp, "2.0", "args.txt")).Trim();
+            string args = AutomaticUpdateTests.WaitForFile(Path.Combine(temp, "2.0", "args.txt"));
             Assert.Equal("update=[1];" + AppDomain.CurrentDomain.BaseDirectory + ";" + temp + ";2.0;1.0", args);
             AssertAllClosed();
         }
@@ -176,9 +177,14 @@ namespace TorreRel.Tests.UpdateLists
             Click(failed, "OK");
             AssertAllClosed();
 
-            // A later check asks again instead of taking the earlier answer.
+            // A later check asks again instead of taking the earlier answer. The closed window
+            // leaves OpenForms before its dialog's Show returns, and a check in that gap finds it
+            // still showing.
+            object window = typeof(UpdateDialogs).GetField("dialog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialogs);
+            for(int i = 0; i < 50 && (bool)window.GetType().GetProperty("Showing").GetValue(window); i++)
+                Thread.Sleep(100);
             events.Clear();
-            Updates.GetUpdates(false);
+            UpdateListTests.OffTestContext(() => Updates.GetUpdates(false));
             Form again = WaitForDialog("Caption available");
             Thread.Sleep(1000);
             Assert.Equal(new[] { "available 2.0" }, events);

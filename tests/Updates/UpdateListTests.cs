@@ -32,6 +32,21 @@ namespace TorreRel.Tests.UpdateLists
                 Directory.Delete(target, true);
         }
 
+        /// <summary>
+        /// Starts an update check or download with no synchronization context, so its result
+        /// arrives on the thread pool and not through xUnit's workers while the test waits for it.
+        /// </summary>
+        internal static void OffTestContext(Action start)
+        {
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try {
+                start();
+            } finally {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
         internal static string Md5(string text)
         {
             return Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)));
@@ -97,7 +112,7 @@ namespace TorreRel.Tests.UpdateLists
             Updates.UpdateListAvailable += available;
             Updates.UpdateListDownloadFailed += failed;
             try {
-                Updates.GetUpdates(useCached);
+                OffTestContext(() => Updates.GetUpdates(useCached));
                 Assert.True(done.WaitOne(30000));
             } finally {
                 Updates.UpdateListAvailable -= available;
@@ -147,7 +162,7 @@ namespace TorreRel.Tests.UpdateLists
             Updates.UpdateDownloaded += ok;
             Updates.UpdateDownloadFailed += failed;
             try {
-                Updates.DownloadUpdates(update, target, suffix);
+                OffTestContext(() => Updates.DownloadUpdates(update, target, suffix));
                 Assert.True(done.WaitOne(30000));
             } finally {
                 Updates.UpdateDownloaded -= ok;
