@@ -295,6 +295,9 @@ namespace TorreRel.Tests.Net
             Assert.Contains("invalid /missing", events);
             Assert.Contains("malformed HELLO\r\n\r\n", events);
 
+            // The host closes a client's connection before it takes the client off its list.
+            for(int i = 0; i < 50 && host.ConnectedClients.Count > 0; i++)
+                Thread.Sleep(100);
             TcpClient waiting = new TcpClient("127.0.0.1", port);
             for(int i = 0; i < 50 && host.ConnectedClients.Count == 0; i++)
                 Thread.Sleep(100);

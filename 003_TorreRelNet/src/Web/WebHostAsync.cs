@@ -88,9 +88,11 @@ namespace TorreRel.Net.Web
             Listening = false;
             HostListener.Stop();
             // Each call must shrink ConnectedClients, since this loop only ends when the list is
-            // empty; index 0 is always the next client to drop.
-            while (ConnectedClients.Count > 0)
-                OnClientDisconnected(ConnectedClients[0]);
+            // empty; index 0 of one copy is the next client to drop, as a client may leave on
+            // its own between two copies.
+            List<WebClient> clients;
+            while ((clients = ConnectedClients).Count > 0)
+                OnClientDisconnected(clients[0]);
         }
 
         protected override bool SendResponse(WebClient client, WebPathBase page, WebResponse response)
