@@ -101,7 +101,7 @@ namespace TorreRel.Databases.SQLite
 			// counting on the shared connection.
 			lock (this)
 			{
-				var cmd = new SqliteCommand
+				using var cmd = new SqliteCommand
 				{
 					Connection = this.Connection as SqliteConnection,
 					CommandType = CommandType.Text,
@@ -171,7 +171,7 @@ namespace TorreRel.Databases.SQLite
 			Contract.Requires(columns != null && columns.GetEnumerator().MoveNext());
 			lock (this)
 			{
-				SqliteCommand cmd = new SqliteCommand
+				using SqliteCommand cmd = new SqliteCommand
 				{
 					Connection = this.Connection as SqliteConnection,
 					CommandType = CommandType.Text
@@ -301,7 +301,7 @@ namespace TorreRel.Databases.SQLite
 			// documented return value.
 			lock (this)
 			{
-				SqliteCommand cmd = new SqliteCommand
+				using SqliteCommand cmd = new SqliteCommand
 				{
 					Connection = this.Connection as SqliteConnection,
 					CommandType = CommandType.Text,
@@ -333,7 +333,7 @@ namespace TorreRel.Databases.SQLite
 			{
 				lock (this)
 				{
-					SqliteCommand cmd = new SqliteCommand
+					using SqliteCommand cmd = new SqliteCommand
 					{
 						Connection = this.Connection as SqliteConnection,
 						CommandType = CommandType.Text,

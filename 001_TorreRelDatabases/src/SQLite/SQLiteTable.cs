@@ -17,7 +17,7 @@ namespace TorreRel.Databases.SQLite
         public override void Refresh()
         {
             lock(ParentDatabase) {
-                SqliteCommand cmd = new SqliteCommand("SELECT sql FROM sqlite_master WHERE type='table' AND name=@name", ParentDatabase.Connection as SqliteConnection);
+                using SqliteCommand cmd = new SqliteCommand("SELECT sql FROM sqlite_master WHERE type='table' AND name=@name", ParentDatabase.Connection as SqliteConnection);
                 cmd.Parameters.AddWithValue("@name", Name);
                 string sql = cmd.ExecuteScalar() as string ?? "";
                 DatabaseColumnList columns = new DatabaseColumnList();

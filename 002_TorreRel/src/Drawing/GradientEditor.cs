@@ -76,7 +76,8 @@ namespace TorreRel.Drawing
             string str = "";
             for(int _i = index; _i < vals.Length; _i++)
                 str += "," + vals[_i];
-            str = str.Remove(0, 1);
+            if(str.Length > 0)
+                str = str.Remove(0, 1);
             // The stops a new Gradient starts with are cleared only once a stop matches. Text with
             // no readable stop keeps them.
             bool b = true;
@@ -92,15 +93,15 @@ namespace TorreRel.Drawing
 
         /// <summary>
         /// Each space-separated word that ends in a position name, ignoring case, ORs that flag in.
-        /// "Center" is tested first, and words matching nothing are skipped. Returns null when no
-        /// word matches.
+        /// "Center" is tested first, and words matching nothing are skipped. The closing bracket of
+        /// text with no stops is not part of a word. Returns null when no word matches.
         /// </summary>
         private Gradient.Positions? ParsePositions(string value)
         {
             Gradient.Positions? p = null;
             string[] strs = value.Split(new char[] { ' ' });
             foreach(string str in strs) {
-                string str2 = str.Trim();
+                string str2 = str.Trim().TrimEnd(')');
                 if(str2.EndsWith("Center", StringComparison.InvariantCultureIgnoreCase)) {
                     if(p == null)
                         p = Gradient.Positions.Center;

@@ -110,8 +110,11 @@ namespace TorreRel.Net.Web
                     // becomes the generic 500 response.
                     if (startIndex < 0 || startIndex > content.ContentStream.Length ||
                         startIndex + length > content.ContentStream.Length || length <= 0)
+                    {
+                        content.ContentStream.Dispose();
                         return new WebResponse("The byte range specified was invalid", "text/plain", 
                             HTTPHeaderCode.InvalidRange, request);
+                    }
                     byte[] data = new byte[length];
                     content.ContentStream.Seek(startIndex, SeekOrigin.Begin);
                     WebPacket.ReadAll(content.ContentStream, data);
@@ -120,6 +123,8 @@ namespace TorreRel.Net.Web
                     // Content-Range end is inclusive: start 875, length 225, total 2000 gives
                     // "bytes 875-1099/2000".
                     headerValues.Add("Content-Range", "bytes " + startIndex + "-" + (startIndex + length - 1) + "/" + content.ContentStream.Length);
+                    // Only the copied part is handed on, so the handler's stream is done with.
+                    content.ContentStream.Dispose();
                     //returns a smaller part of the full content based on the byte-range the client requested
                     return new WebResponse(ms, content.ContentMimeType, HTTPHeaderCode.PartialContent, request, headerValues);
                 }

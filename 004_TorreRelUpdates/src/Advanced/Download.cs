@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using TorreRel.Security;
@@ -125,11 +126,12 @@ namespace TorreRel.Updates.Advanced
                 case OS.Win32:
                     return (Environment.OSVersion.Platform == System.PlatformID.Win32NT || Environment.OSVersion.Platform == System.PlatformID.Win32Windows);                 
                 case OS.Linux:
-                    return (Environment.OSVersion.Platform == System.PlatformID.Unix);                    
+                    // The runtime on macOS reports the platform as Unix, so macOS is told apart by name.
+                    return (Environment.OSVersion.Platform == System.PlatformID.Unix && !RuntimeInformation.IsOSPlatform(OSPlatform.OSX));                    
                 default:
                     // Every OS value not handled above falls through here, so it is true only for
-                    // Mac running on MacOSX.
-                    return (OStype == OS.Mac && Environment.OSVersion.Platform == System.PlatformID.MacOSX);                
+                    // Mac running on macOS.
+                    return (OStype == OS.Mac && (Environment.OSVersion.Platform == System.PlatformID.MacOSX || RuntimeInformation.IsOSPlatform(OSPlatform.OSX)));                
             }
         }
 

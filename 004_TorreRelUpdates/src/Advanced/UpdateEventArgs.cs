@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace TorreRel.Updates.Advanced
 {
@@ -48,10 +49,11 @@ namespace TorreRel.Updates.Advanced
             else if (OStype == OS.Win32)
                 return Environment.OSVersion.Platform == PlatformID.Win32NT ||
                     Environment.OSVersion.Platform == PlatformID.Win32Windows;
+            // The runtime on macOS reports the platform as Unix, so macOS is told apart by name.
             else if (OStype == OS.Linux)
-                return Environment.OSVersion.Platform == PlatformID.Unix;
+                return Environment.OSVersion.Platform == PlatformID.Unix && !RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
             else if (OStype == OS.Mac)
-                return Environment.OSVersion.Platform == PlatformID.MacOSX;
+                return Environment.OSVersion.Platform == PlatformID.MacOSX || RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
 
             return false;
         }
@@ -110,17 +112,20 @@ namespace TorreRel.Updates.Advanced
             List<Download> availableDownloads = new List<Download>();
             for (int i = 0; i < possibleArr.Length; i++)
                 for (int j = 0; j < possibleArr[i].Downloads.Count; j++)
-                    using (Download dl = possibleArr[i].Downloads[j])
-                        using (Download dl2 = downloadsContains(availableDownloads, dl.FileName))
+                {
+                    // The kept download is handed on in the list, so only the one it replaces is disposed.
+                    Download dl = possibleArr[i].Downloads[j];
+                    using (Download dl2 = downloadsContains(availableDownloads, dl.FileName))
+                    {
+                        if (dl2 != null)
                         {
-                            if (dl2 != null)
-                            {
-                                availableDownloads.Remove(dl2);
-                                availableDownloads.Add(dl);
-                                continue;
-                            }
+                            availableDownloads.Remove(dl2);
                             availableDownloads.Add(dl);
+                            continue;
                         }
+                        availableDownloads.Add(dl);
+                    }
+                }
             latestVersion.Downloads = availableDownloads;
             newUpdate = latestVersion;
         }

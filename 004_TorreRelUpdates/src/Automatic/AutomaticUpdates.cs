@@ -123,7 +123,7 @@ namespace TorreRel.Updates.Automatic
                     Directory.CreateDirectory(Path.Combine(updatesFolder, newVersion));
 
                 #region Logging
-                TextWriter log = new StreamWriter(Path.Combine(Path.Combine(updatesFolder, newVersion), "Update Log.txt"));
+                using TextWriter log = new StreamWriter(Path.Combine(Path.Combine(updatesFolder, newVersion), "Update Log.txt"));
                 log.WriteLine("Updating " + ApplicationName + " v" + oldVersion + " to v" + newVersion);
                 log.WriteLine();
                 log.WriteLine("Command Line: " + Environment.CommandLine);
