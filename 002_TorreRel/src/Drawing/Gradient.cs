@@ -293,38 +293,38 @@ namespace TorreRel.Drawing
 
             if ((IsFlagPresent(Origin, Positions.Top) && IsFlagPresent(Target, Positions.Bottom)) || (IsFlagPresent(Origin, Positions.Bottom) && IsFlagPresent(Target, Positions.Top)))
             {
-                x = renderArea.Height;
+                y = renderArea.Height;
             }
             else if ((IsFlagPresent(Origin, Positions.Top) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Bottom)))
             {
                 // The division is done on ints, so an odd height loses its half pixel (51 / 2 =
                 // 25).
-                x = renderArea.Height / 2;
+                y = renderArea.Height / 2;
             }
             else if ((IsFlagPresent(Origin, Positions.Bottom) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Top)))
             {
-                x = renderArea.Height / 2;
-            }
-            else
-            {
-                x = 0;
-            }
-
-            if ((IsFlagPresent(Origin, Positions.Left) && IsFlagPresent(Target, Positions.Right)) || (IsFlagPresent(Origin, Positions.Right) && IsFlagPresent(Target, Positions.Left)))
-            {
-                y = renderArea.Width;
-            }
-            else if ((IsFlagPresent(Origin, Positions.Left) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Right)))
-            {
-                y = renderArea.Width / 2;
-            }
-            else if ((IsFlagPresent(Origin, Positions.Right) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Left)))
-            {
-                y = renderArea.Width / 2;
+                y = renderArea.Height / 2;
             }
             else
             {
                 y = 0;
+            }
+
+            if ((IsFlagPresent(Origin, Positions.Left) && IsFlagPresent(Target, Positions.Right)) || (IsFlagPresent(Origin, Positions.Right) && IsFlagPresent(Target, Positions.Left)))
+            {
+                x = renderArea.Width;
+            }
+            else if ((IsFlagPresent(Origin, Positions.Left) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Right)))
+            {
+                x = renderArea.Width / 2;
+            }
+            else if ((IsFlagPresent(Origin, Positions.Right) && IsFlagPresent(Target, Positions.Center)) || (IsFlagPresent(Origin, Positions.Center) && IsFlagPresent(Target, Positions.Left)))
+            {
+                x = renderArea.Width / 2;
+            }
+            else
+            {
+                x = 0;
             }
 
             return (float)Math.Sqrt(y * y + x * x);
@@ -392,7 +392,7 @@ namespace TorreRel.Drawing
                 return -(Math.PI / 2);
             }
 
-            return (double)Math.Atan((y * renderArea.Height) / (x * renderArea.Width));
+            return Math.Atan((y * renderArea.Height) / (x * renderArea.Width));
         }
 
         private bool IsFlagPresent(Positions Option, Positions Flag)
@@ -457,7 +457,7 @@ namespace TorreRel.Drawing
 
         #endregion
 
-        #region IConvertible Members
+        #region Conversion Members
 
         private static GradientEditor conversionManager = new GradientEditor();
 

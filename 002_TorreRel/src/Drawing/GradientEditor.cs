@@ -74,17 +74,17 @@ namespace TorreRel.Drawing
             // Rejoins the stop fields with their commas, then removes the comma added before the
             // first field.
             string str = "";
-            for(int _i = index; _i < vals.Length; _i++)
-                str += "," + vals[_i];
+            for(int i = index; i < vals.Length; i++)
+                str += "," + vals[i];
             if(str.Length > 0)
                 str = str.Remove(0, 1);
             // The stops a new Gradient starts with are cleared only once a stop matches. Text with
             // no readable stop keeps them.
-            bool b = true;
+            bool firstMatch = true;
             foreach(Match m in r.Matches(str)) {
-                if(b) {
+                if(firstMatch) {
                     g.Stops.Clear();
-                    b = false;
+                    firstMatch = false;
                 }
                 g.Stops.Add(ed.ConvertFrom(m.Groups["Colour"].Value) as GradientStop);
             }

@@ -23,26 +23,26 @@ namespace TorreRel.Drawing
             Absolute
         }
 
-        private float b;
-        private Color c;
-        private PositionType d;
+        private float offset;
+        private Color colour;
+        private PositionType positioning;
 
         public float Offset
         {
-            get { return b; }
-            set { b = value; }
+            get { return offset; }
+            set { offset = value; }
         }
 
         public Color Colour
         {
-            get { return c; }
-            set { c = value; }
+            get { return colour; }
+            set { colour = value; }
         }
 
         public PositionType Positioning
         {
-            get { return d; }
-            set { d = value; }
+            get { return positioning; }
+            set { positioning = value; }
         }
 
         public GradientStop()

@@ -12,7 +12,7 @@ namespace TorreRel.Drawing
     /// </summary>
     public class GradientStopEditor : ExpandableObjectConverter
     {
-        #region IConvertible Members
+        #region TypeConverter Members
 
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
         {

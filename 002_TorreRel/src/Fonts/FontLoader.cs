@@ -13,12 +13,12 @@ namespace TorreRel.Fonts
     /// </summary>
     public static class FontLoader
     {
-        private static PrivateFontCollection e;
+        private static PrivateFontCollection fonts;
 
         public static PrivateFontCollection Fonts
         {
-            get { return e; }
-            set { e = value; }
+            get { return fonts; }
+            set { fonts = value; }
         }
 
         /// <summary>
