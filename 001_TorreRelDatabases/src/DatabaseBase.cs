@@ -10,7 +10,7 @@ namespace TorreRel.Databases
     /// </summary>
     public abstract class DatabaseBase : IEnumerable<DatabaseTableBase>
     {
-        #region Poperties & Caches
+        #region Properties & Caches
         /// <summary>
         /// list store for the collection of tables in this database
         /// </summary>
@@ -164,15 +164,13 @@ namespace TorreRel.Databases
             Contract.Ensures(Contract.Result<IEnumerator<DatabaseTableBase>>() != null);
             // Goes through Tables, so enumerating loads the cache when needed and refreshes
             // LastAccess.
-            var result = this.Tables.GetEnumerator();
-            return result;
+            return this.Tables.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             Contract.Ensures(Contract.Result<System.Collections.IEnumerator>() != null);
-            var result = this.Tables.GetEnumerator();
-            return result;
+            return this.Tables.GetEnumerator();
         }
 
         public override bool Equals(object obj)

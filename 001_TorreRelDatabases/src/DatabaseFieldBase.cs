@@ -18,8 +18,7 @@ namespace TorreRel.Databases
         {
             this.ParentTable = record.ParentTable;
             this.ParentRecord = record;
-            int index = -1;
-            index = column.Index;
+            int index = column.Index;
             this.Column = column;
             if (index == -1)
             {
@@ -56,7 +55,7 @@ namespace TorreRel.Databases
         }
 
         /// <summary>
-        /// Gets the parent tablecc
+        /// Gets the parent table
         /// </summary>
         public DatabaseTableBase ParentTable { get; private set; }
 

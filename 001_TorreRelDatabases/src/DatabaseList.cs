@@ -72,8 +72,7 @@ namespace TorreRel.Databases
         {
             Contract.Ensures(Contract.Result<int>() >= -1);
             Contract.Ensures(Contract.Result<int>() < Count);
-            int result = baseList.IndexOf(item);
-            return result;
+            return baseList.IndexOf(item);
         }
 
         /// <summary>
@@ -235,8 +234,7 @@ namespace TorreRel.Databases
         {
             Contract.Requires<ArgumentNullException>(item != null);
             Contract.Ensures(!Contract.Result<bool>() || this.Count > 0);
-            bool result = baseList.Contains(item);
-            return result;
+            return baseList.Contains(item);
         }
 
         /// <summary>
@@ -265,8 +263,7 @@ namespace TorreRel.Databases
             get
             {
                 Contract.Ensures(Contract.Result<int>() >= 0);
-                int count = baseList.Count;
-                return count;
+                return baseList.Count;
             }
         }
 
@@ -305,15 +302,13 @@ namespace TorreRel.Databases
         public IEnumerator<DatabaseBase> GetEnumerator()
         {
             Contract.Ensures(Contract.Result<IEnumerator<DatabaseBase>>() != null);
-            IEnumerator<DatabaseBase> result = baseList.GetEnumerator();
-            return result;
+            return baseList.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             Contract.Ensures(Contract.Result<IEnumerator>() != null);
-            var result = (baseList as IEnumerable).GetEnumerator();
-            return result;
+            return ((IEnumerable)baseList).GetEnumerator();
         }
 
         /// <summary>

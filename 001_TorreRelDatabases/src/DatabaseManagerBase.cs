@@ -138,9 +138,8 @@ namespace TorreRel.Databases
 					databasesCache = RefreshDatabases();
 				// A new wrapper is built on every call, and it becomes stale once the cache is
 				// cleared or rebuilt.
-				var tmp = DatabaseList.FromList(this, databasesCache);
 				Contract.Ensures(Contract.Result<DatabaseList>() != null);
-                return tmp;
+				return DatabaseList.FromList(this, databasesCache);
 			}
 		}
 
@@ -244,16 +243,14 @@ namespace TorreRel.Databases
 		public IEnumerator<DatabaseBase> GetEnumerator()
 		{
 			// Enumeration goes through Databases, so it loads the cache if it is empty.
-			var tmp = Databases.GetEnumerator();
 			Contract.Ensures(Contract.Result<IEnumerator<DatabaseBase>>() != null);
-			return tmp;
+			return Databases.GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			var tmp = Databases.GetEnumerator();
 			Contract.Ensures(Contract.Result<IEnumerator>() != null);
-			return tmp;
+			return Databases.GetEnumerator();
 		}
 	}
 }

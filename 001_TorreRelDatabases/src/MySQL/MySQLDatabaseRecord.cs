@@ -6,12 +6,12 @@ namespace TorreRel.Databases.MySQL {
     public sealed class MySQLDatabaseRecord : DatabaseRecordBase {
         internal MySQLDatabaseRecord(DatabaseTableBase table, MySqlDataReader reader)
             : base(table) {
-            foreach (var current in ParentTable.Columns) {
-                Fields.Add(new MySQLDatabaseField(this, current, reader));
+            foreach (var column in ParentTable.Columns) {
+                Fields.Add(new MySQLDatabaseField(this, column, reader));
             }
-            foreach (var current2 in Fields) {
-                if ((current2.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
-                    PrimaryKey = current2;
+            foreach (var field in Fields) {
+                if ((field.Flags & ColumnFlags.PrimaryKey) == ColumnFlags.PrimaryKey) {
+                    PrimaryKey = field;
                     break;
                 }
             }

@@ -46,26 +46,16 @@ namespace TorreRel.Databases.SQLite
 		{
 			get
 			{
-				object tmp = _Connection;
 				// The contract promises a non-null result, which holds only once the constructor
 				// has assigned the connection.
 				Contract.Ensures(Contract.Result<object>() != null);
-				return tmp;
+				return _Connection;
 			}
 			protected set
 			{
 				// A null connection is rejected, so every cast of Connection elsewhere in this
 				// class can assume an object is present.
 				Contract.Requires<ArgumentNullException>(value != null);
-				object old = default(object);
-				try
-				{
-					old = value;
-				}
-				catch (Exception)
-				{
-					throw;
-				}
 				_Connection = value;
 				Contract.Ensures(Connection == value);
 			}
@@ -86,8 +76,7 @@ namespace TorreRel.Databases.SQLite
 				Contract.Ensures(Connection != null);
 				// The cast assumes the stored object is a SqliteConnection, which is what the
 				// constructor stores.
-				bool connected = ((SqliteConnection)this.Connection).State == ConnectionState.Open;
-				return connected;
+				return ((SqliteConnection)this.Connection).State == ConnectionState.Open;
 			}
 		}
 

@@ -15,8 +15,7 @@ namespace TorreRel.Databases.SQLite
             // type "INTEGER", then the constraint words.
             var parts = columnText.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Contract.Assume(parts.Length >= 2);
-            var name = parts[0];
-            Name = name;
+            Name = parts[0];
             Index = index;
             Type = parts[1].ToUpper();
             // The loop stops one word early because each check also reads the following word, so a

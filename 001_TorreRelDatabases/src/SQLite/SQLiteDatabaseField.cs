@@ -12,9 +12,7 @@ namespace TorreRel.Databases.SQLite
         internal SQLiteDatabaseField(DatabaseRecordBase record, DatabaseColumnBase column, SqliteDataReader dataReader)
             : base(record, column)
         {
-            int index = -1;
-
-            index = column.Index;
+            int index = column.Index;
             if (index == -1)
             {
                 throw new IndexOutOfRangeException("Field name was not found in the columns list");
