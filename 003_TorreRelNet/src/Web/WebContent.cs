@@ -15,10 +15,10 @@ namespace TorreRel.Net.Web
         public byte[] Data { 
             get {
                 // Reads the whole stream from its start, so every read gives the full content.
-                byte[] o = new byte[DataStream.Length];
+                byte[] data = new byte[DataStream.Length];
                 DataStream.Seek(0, SeekOrigin.Begin);
-                WebPacket.ReadAll(DataStream, o);
-            return o;
+                WebPacket.ReadAll(DataStream, data);
+            return data;
             } 
         }
         public IContentEncoder Encoder { get; set; }

@@ -81,8 +81,7 @@ namespace TorreRel.Net.Web
                     // returned.
                     if (!range.StartsWith("bytes"))
                     {
-                        Dictionary<string, string> hV = headerValues;
-                        return new WebResponse(content.ContentStream, content.ContentMimeType, request, hV);
+                        return new WebResponse(content.ContentStream, content.ContentMimeType, request, headerValues);
                     }
                     // Strips the six characters of "bytes " or "bytes=", leaving forms such as
                     // "-500", "875-" or "875-1099".
@@ -129,7 +128,7 @@ namespace TorreRel.Net.Web
                     return new WebResponse(ms, content.ContentMimeType, HTTPHeaderCode.PartialContent, request, headerValues);
                 }
                 else
-                    return new WebResponse(content.ContentStream, content.ContentMimeType ?? content.ContentMimeType, HTTPHeaderCode.OK, request, headerValues);
+                    return new WebResponse(content.ContentStream, content.ContentMimeType, HTTPHeaderCode.OK, request, headerValues);
             });
         }
     }

@@ -22,7 +22,7 @@ namespace TorreRel.Net.Web
         }
 
         public WebHostAsync(IPEndPoint listeningEndPoint)
-            : this(listeningEndPoint.Address, Convert.ToInt32(listeningEndPoint.Port))
+            : this(listeningEndPoint.Address, listeningEndPoint.Port)
         {
         }
 
@@ -183,25 +183,23 @@ namespace TorreRel.Net.Web
                 string request = Encoding.UTF8.GetString(requestData);
 
                 Protocol requestProtocol = GetRequestProtocol(request);
-                bool disconnectClient = false;
+                bool keepClient = false;
 
                 if (requestProtocol == Protocol.GET)
-                    disconnectClient = OnGETRequest(client, request);
+                    keepClient = OnGETRequest(client, request);
 
                 if (requestProtocol == Protocol.POST)
-                    disconnectClient = OnPOSTRequest(client, request, requestData);
+                    keepClient = OnPOSTRequest(client, request, requestData);
 
                 if (requestProtocol == Protocol.Data)
-                    disconnectClient = OnDataRequest(client, request, requestData);
+                    keepClient = OnDataRequest(client, request, requestData);
 
                 // Only the first bytesRead bytes were filled by this read, so only they are
                 // cleared before the buffer is reused for the next read on this client.
                 Array.Clear(client.ReadBuffer, 0, bytesRead);
 
-                if (disconnectClient)
+                if (keepClient)
                 {
-                    // The handlers return true when the connection should stay open, so true here
-                    // means "keep the client and read its next request", not disconnect.
                     client.ClientStream.BeginRead(client.ReadBuffer, 0, client.ReadBuffer.Length, OnClientReadReady, client);
                 }
                 else

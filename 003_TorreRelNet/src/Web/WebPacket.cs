@@ -121,7 +121,6 @@ namespace TorreRel.Net.Web
                 Array.Copy(Data, 0, dat, h.Length, Data.Length);
                 byte[] tail = new byte[2] { 0x0D, 0x0A };
                 Array.Copy(tail, 0, dat, h.Length + Data.Length, 2);
-                h = null;
                 return dat;
             }
         }

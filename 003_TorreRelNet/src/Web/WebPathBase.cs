@@ -232,7 +232,6 @@ namespace TorreRel.Net.Web
                 // out before the host may close the connection.
                 netStream.EndWrite(netStream.BeginWrite(dat, 0, dat.Length, null, null));
                 packet.Parent.Request.HostListener.OnDataSent(dat);
-                dat = null;
                 return true;
             }
             catch
