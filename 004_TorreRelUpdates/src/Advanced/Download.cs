@@ -34,7 +34,7 @@ namespace TorreRel.Updates.Advanced
         String forceFileName = "";
         #endregion
 
-        #region Public Properties 2
+        #region File Name
         /// <summary>
         /// Gets the Filename based off the current URL.
         /// </summary>

@@ -170,23 +170,23 @@ namespace TorreRel.Updates.Advanced
             }
         }
 
-        internal Update(Version vers, Platform platform, OS operatingSystem, Version osVersion, string _name, string _desc, string _changelog,
-            string info, Download[] _downloads, Server[] _servers)
+        internal Update(Version vers, Platform platform, OS operatingSystem, Version osVersion, string name, string description, string changelog,
+            string info, Download[] downloads, Server[] servers)
         {
-            downloads = new List<Download>();
+            this.downloads = new List<Download>();
 
             version = vers;
-            name = _name;
-            description = _desc;
-            changelog = _changelog;
-            downloads.AddRange(_downloads);
+            this.name = name;
+            this.description = description;
+            this.changelog = changelog;
+            this.downloads.AddRange(downloads);
             infoLink = info;
 
             this.SupportedPlatform = platform;
             this.SupportedOS = operatingSystem;
             this.MinimumSupportedOSVersion = osVersion;
 
-            foreach (Download d in downloads)
+            foreach (Download d in this.downloads)
             {
                 if (d.Platform == Platform.Inherit)
                     d.Platform = SupportedPlatform;
@@ -196,8 +196,8 @@ namespace TorreRel.Updates.Advanced
                     d.OSVersion = MinimumSupportedOSVersion;
             }
 
-            servers = new List<Server>();
-            servers.AddRange(_servers);
+            this.servers = new List<Server>();
+            this.servers.AddRange(servers);
         }
     }
 }

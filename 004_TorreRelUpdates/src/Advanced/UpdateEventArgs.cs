@@ -10,7 +10,7 @@ namespace TorreRel.Updates.Advanced
     public class UpdateEventArgs : EventArgs
     {
         private Update newUpdate;
-        private Update[] oldUpdates;
+        private Update[] allUpdates;
 
         /// <summary>
         /// Gets the latest version
@@ -34,7 +34,7 @@ namespace TorreRel.Updates.Advanced
         /// </summary>
         public Update[] Updates
         {
-            get { return oldUpdates; }
+            get { return allUpdates; }
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace TorreRel.Updates.Advanced
         internal UpdateEventArgs(Update[] updates)
             : base()
         {
-            oldUpdates = updates;
+            allUpdates = updates;
             Update latestVersion = null;
             Version curResult = new Version(0, 0, 0, 0);
             foreach (Update ver in updates)

@@ -25,7 +25,7 @@ namespace TorreRel.Updates.Advanced
         private static UpdateEventArgs lastResult = null;
 
         private static List<String> updateServers = new List<String>();
-        private static List<String> m_fileLocations = new List<string>();
+        private static List<String> fileLocations = new List<string>();
         private static EventHandler<UpdateEventArgs> newUpdateHandlers = null;
         private static UpdateDownloadedEventHandler updateDownloadedHandlers = null;
 
@@ -132,8 +132,7 @@ namespace TorreRel.Updates.Advanced
         {
             if (server.IndexOf("://") != -1)
             {
-                string address = server;
-                address = address.Remove(0, address.IndexOf("://") + 3);
+                string address = server.Remove(0, server.IndexOf("://") + 3);
                 if (address.IndexOf("/") != -1)
                     address = address.Remove(address.IndexOf("/"));
                 if (address.LastIndexOf(':') > address.LastIndexOf(']'))
@@ -160,8 +159,8 @@ namespace TorreRel.Updates.Advanced
         /// </summary>
         public static List<String> FileLocations
         {
-            get { return m_fileLocations; }
-            set { m_fileLocations = value; }
+            get { return fileLocations; }
+            set { fileLocations = value; }
         }
         #endregion Public static properties
 
@@ -242,7 +241,7 @@ namespace TorreRel.Updates.Advanced
         #region Public static methods
 
         /// <summary>
-        /// Asynchronously fires UpdatedAvailable ones an update list has been downloaded and parsed.
+        /// Asynchronously fires UpdateListAvailable once an update list has been downloaded and parsed.
         /// </summary>
         /// <param name="useCached">True to use the last downloaded update list, rather than download them again.
         /// Useful to check if updates are available without performing time consuming operations like
@@ -334,7 +333,7 @@ namespace TorreRel.Updates.Advanced
         }
 
         /// <summary>
-        /// Asynchronously fires UpdatedAvailable ones an update list has been downloaded and parsed.
+        /// Asynchronously fires UpdateListAvailable once an update list has been downloaded and parsed.
         /// </summary>
         public static void GetUpdates()
         {
@@ -380,20 +379,16 @@ namespace TorreRel.Updates.Advanced
                 List<Download> downloads = new List<Download>();
                 List<Server> servers = new List<Server>();
 
-                curNode = node;
-                curNode = curNode.SelectSingleNode("s:Name", nsManager);
+                curNode = node.SelectSingleNode("s:Name", nsManager);
                 if (curNode != null)
                     name = curNode.InnerText;
-                curNode = node;
-                curNode = curNode.SelectSingleNode("s:Description", nsManager);
+                curNode = node.SelectSingleNode("s:Description", nsManager);
                 if (curNode != null)
                     desc = curNode.InnerText;
-                curNode = node;
-                curNode = curNode.SelectSingleNode("s:ChangeLog", nsManager);
+                curNode = node.SelectSingleNode("s:ChangeLog", nsManager);
                 if (curNode != null)
                     changelog = curNode.InnerText;
-                curNode = node;
-                curNode = curNode.SelectSingleNode("s:Downloads", nsManager);
+                curNode = node.SelectSingleNode("s:Downloads", nsManager);
                 if (curNode != null)
                 {
                     XmlNodeList downloadServerNodes = curNode.SelectNodes("s:Server", nsManager);
@@ -430,8 +425,7 @@ namespace TorreRel.Updates.Advanced
                             if (download.Attributes["filename"] != null)
                                 localFileName = download.Attributes["filename"].Value;
 
-                            string fileSize = "0";
-                            fileSize = download.Attributes["size"].Value;
+                            string fileSize = download.Attributes["size"].Value;
                             if (fileSize == "")
                                 fileSize = "0";
 
@@ -450,14 +444,14 @@ namespace TorreRel.Updates.Advanced
                 List<Download> tempDownloads = new List<Download>();
                 foreach (Download dl in downloads)
                 {
-                    bool found = true;
+                    bool isNew = true;
                     foreach (Download tempDL in tempDownloads)
                         if (tempDL.MD5SUM == dl.MD5SUM)
                         {
                             tempDL.RelativeDownloadPaths.AddRange(dl.RelativeDownloadPaths);
-                            found = false;
+                            isNew = false;
                         }
-                    if (found)
+                    if (isNew)
                         tempDownloads.Add(dl);
                 }
 

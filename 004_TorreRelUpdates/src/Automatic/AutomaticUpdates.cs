@@ -137,8 +137,7 @@ namespace TorreRel.Updates.Automatic
                 
                 #endregion
 
-                List<FileInfo> updateFiles = new List<FileInfo>();
-                updateFiles = FileManagement.GetFiles(new DirectoryInfo(Path.Combine(updatesFolder, newVersion)), true);
+                List<FileInfo> updateFiles = FileManagement.GetFiles(new DirectoryInfo(Path.Combine(updatesFolder, newVersion)), true);
 
                 #region Logging
                 log.WriteLine("Updating Files:");

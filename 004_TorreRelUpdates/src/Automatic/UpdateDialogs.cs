@@ -405,13 +405,13 @@ namespace TorreRel.Updates.Automatic
             queryWait.Release();
         }
 
-        private void AeroMirrorSearch(Update e)
+        private void AeroMirrorSearch(Update update)
         {
             TaskDialog tempDialog = new TaskDialog();
             InitializeDialog(tempDialog);
             tempDialog.Caption = CaptionTranslator("mirror");
-            tempDialog.InstructionText = string.Format(InstructionTranslator("mirror"), ProductName, e.Name);
-            tempDialog.Text = string.Format(TextTranslator("mirror"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, e.Name, e.Description, ApplicationVersion.ToString(), e.ApplicationVersion.ToString());
+            tempDialog.InstructionText = string.Format(InstructionTranslator("mirror"), ProductName, update.Name);
+            tempDialog.Text = string.Format(TextTranslator("mirror"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, update.Name, update.Description, ApplicationVersion.ToString(), update.ApplicationVersion.ToString());
             tempDialog.StandardButtons = TaskDialogStandardButtons.None;
             tempDialog.Cancelable = false;
             tempDialog.Icon = TaskDialogStandardIcon.ShieldNetwork;
@@ -422,13 +422,13 @@ namespace TorreRel.Updates.Automatic
             }
         }
 
-        private void AeroMirrorSearchFailed(Update e)
+        private void AeroMirrorSearchFailed(Update update)
         {
             TaskDialog tempDialog = new TaskDialog();
             InitializeDialog(tempDialog);
             tempDialog.Caption = CaptionTranslator("nomirror");
-            tempDialog.InstructionText = string.Format(InstructionTranslator("nomirror"), ProductName, ApplicationVersion.ToString(), e.ApplicationVersion.ToString());
-            tempDialog.Text = string.Format(TextTranslator("nomirror"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), e.ApplicationVersion.ToString());
+            tempDialog.InstructionText = string.Format(InstructionTranslator("nomirror"), ProductName, ApplicationVersion.ToString(), update.ApplicationVersion.ToString());
+            tempDialog.Text = string.Format(TextTranslator("nomirror"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), update.ApplicationVersion.ToString());
             tempDialog.Icon = TaskDialogStandardIcon.Error;
             tempDialog.StandardButtons = TaskDialogStandardButtons.Ok;
             lock (dialog)
@@ -437,15 +437,15 @@ namespace TorreRel.Updates.Automatic
             }
         }
 
-        private void AeroDownloading(Update e)
+        private void AeroDownloading(Update update)
         {
             TaskDialog tempDialog = new TaskDialog();
             InitializeDialog(tempDialog);
             tempDialog.Caption = CaptionTranslator("downloading");
-            tempDialog.InstructionText = string.Format(InstructionTranslator("downloading"), ProductName, e.Name);
-            tempDialog.Text = string.Format(TextTranslator("downloading"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), e.ApplicationVersion.ToString());
+            tempDialog.InstructionText = string.Format(InstructionTranslator("downloading"), ProductName, update.Name);
+            tempDialog.Text = string.Format(TextTranslator("downloading"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), update.ApplicationVersion.ToString());
 
-            var mirror = e.BestMirror;
+            var mirror = update.BestMirror;
             tempDialog.Text += "\n" + OtherTranslator("mirrorname") + ": " + mirror.Name;
             tempDialog.Text += "\n" + OtherTranslator("mirroraddress") + ": <a href=\"" + mirror.Address + "\">" + mirror.Address + "</a>";
 
@@ -460,13 +460,13 @@ namespace TorreRel.Updates.Automatic
             }
         }
 
-        private void AeroDownloadFailed(Update e, Exception ex)
+        private void AeroDownloadFailed(Update update, Exception ex)
         {
             TaskDialog tempDialog = new TaskDialog();
             InitializeDialog(tempDialog);
             tempDialog.Caption = CaptionTranslator("downloadfailed");
-            tempDialog.InstructionText = string.Format(InstructionTranslator("downloadfailed"), ProductName, e.Name);
-            tempDialog.Text = string.Format(TextTranslator("downloadfailed"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), e.ApplicationVersion.ToString());
+            tempDialog.InstructionText = string.Format(InstructionTranslator("downloadfailed"), ProductName, update.Name);
+            tempDialog.Text = string.Format(TextTranslator("downloadfailed"), ProductName, AuthorHyperlink, AuthorEmailHyperlink, ApplicationVersion.ToString(), update.ApplicationVersion.ToString());
             tempDialog.Icon = TaskDialogStandardIcon.Warning;
             if (ex != null)
             {
@@ -512,7 +512,7 @@ namespace TorreRel.Updates.Automatic
             queryWait.Release();
         }
 
-        private void NonAeroMirrorSearchFailed(Update e)
+        private void NonAeroMirrorSearchFailed(Update update)
         {
             MessageBox.Show(
                 string.Format(
@@ -520,36 +520,36 @@ namespace TorreRel.Updates.Automatic
                     ProductName,
                     AuthorHyperlink, 
                     AuthorEmailHyperlink, 
-                    e.Name, 
-                    e.Description, 
+                    update.Name, 
+                    update.Description, 
                     ApplicationVersion.ToString(), 
-                    e.ApplicationVersion.ToString()
+                    update.ApplicationVersion.ToString()
                 ),
                 string.Format(
                     InstructionTranslator("nomirror"), 
                     ProductName, 
-                    e.Name
+                    update.Name
                 ),
                 MessageBoxButtons.OK, 
                 MessageBoxIcon.Error
             );
         }
 
-        private void NonAeroDownloadFailed(Update e)
+        private void NonAeroDownloadFailed(Update update)
         {
             MessageBox.Show(
                 string.Format(
                     TextTranslator("downloadfailed"), 
                     ProductName, AuthorHyperlink, AuthorEmailHyperlink, 
-                    e.Name, 
-                    e.Description, 
+                    update.Name, 
+                    update.Description, 
                     ApplicationVersion.ToString(), 
-                    e.ApplicationVersion.ToString()
+                    update.ApplicationVersion.ToString()
                 ), 
                 string.Format(
                     InstructionTranslator("downloadfailed"), 
                     ProductName, 
-                    e.Name
+                    update.Name
                 ),
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error
