@@ -106,15 +106,15 @@ namespace XPath
                     // case.
                     if (nodes != null)
                     {
-                        foreach (HtmlNode e in nodes)
+                        foreach (HtmlNode node in nodes)
                         {
                             WriteLine("SelectNodes() Result:", ConsoleColor.Red);
-                            WriteLine("\t" + e.Name);
-                            foreach (HtmlAttribute attribute in e.Attributes)
+                            WriteLine("\t" + node.Name);
+                            foreach (HtmlAttribute attribute in node.Attributes)
                             {
                                 WriteLine("\t\t[" + attribute.Name + "=]" + attribute.Value);
                             }
-                            WriteLine("\tAbsolute XPath: " + e.XPath, ConsoleColor.Blue);
+                            WriteLine("\tAbsolute XPath: " + node.XPath, ConsoleColor.Blue);
                             WriteLine(2);
                         }
                     }
