@@ -16,8 +16,7 @@ namespace TorreRel.Images
             if(base64Image.Length > 0) {
                 var bytes = Convert.FromBase64String(base64Image);
                 var ms = new MemoryStream(bytes);
-                var image = new Bitmap(ms);
-                return image;
+                return new Bitmap(ms);
             } else
                 return null;
         }

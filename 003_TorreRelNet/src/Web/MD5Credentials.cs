@@ -27,8 +27,7 @@ namespace TorreRel.Net.Web
 			get
 			{
 				MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-				String result = Convert.ToBase64String(md5.ComputeHash(Encoding.ASCII.GetBytes(Username + ":" + Password)));
-				return "MD5 " + result;
+				return "MD5 " + Convert.ToBase64String(md5.ComputeHash(Encoding.ASCII.GetBytes(Username + ":" + Password)));
 			}
 		}
 
